@@ -11,6 +11,9 @@ Required=4,
 Failed=5,
 Expired=6,
 Closed=7,
+RequiredUpdate=Required,
+OptionalUpdate=Available,
+Current=Supported,
 }
 
 /// <summary>

@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Windows.Forms;
+
+internal static class Program {
+    [STAThread]
+    static void Main() {
+        Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
+        using (MainWindow window = new MainWindow(new AppUpdateService())) Application.Run(window);
+    }
+}
+
+internal sealed class MainWindow : Form {
+    internal readonly AppUpdateService Update;
+    internal readonly SearchSession[] Sessions = { new SearchSession("wfggw", "聊城钢管现货网"), new SearchSession("myssp", "我的钢管"), new SearchSession("dqz", "大邱庄现货网") };
+    internal readonly TabControl Pages = new TabControl { Name = "MainPages", Dock = DockStyle.Fill };
+    internal readonly SessionLoginPanel[] Logins;
+    internal readonly StockSearchPanel Search;
+    internal MainWindow(AppUpdateService update) {
+        Update = update; Text = "钢管现货查询"; Size = new System.Drawing.Size(1280, 860); StartPosition = FormStartPosition.CenterScreen;
+        foreach (SearchSession session in Sessions) session.AttachVersionGate(update.Gate);
+        Sessions[2].EnablePublic(new DqzClient(Sessions[2].GuardTransport(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })));
+        Search = new StockSearchPanel(Sessions); Logins = Sessions.Take(2).Select(s => new SessionLoginPanel(s)).ToArray();
+        var contact = new AuthorContactPanel(update);
+        AddPage("货源查询", Search);
+        for (int i = 0; i < 2; i++) { AddPage(Sessions[i].Title, Logins[i]); Pages.TabPages[Pages.TabCount - 1].Controls.Add(new AccountAdSlots()); }
+        AddPage("大邱庄现货网", new PublicPlatformPanel(() => Pages.SelectedIndex = 0));
+        AddPage("联系我添加平台", new PendingPlatformPanel(() => { Pages.SelectedIndex = 8; contact.ShowContact(); }));
+        AddPage("运行记录", new RunningRecordsPanel(Sessions)); AddPage("项目商城", new SteelMallPanel()); AddPage("使用指南", new SteelHelpPanel());
+        AddPage("联系我", contact); AddPage("版本验证", new AppUpdatePanel(update, Close));
+        Controls.Add(Pages);
+        update.Changed += VersionChanged; update.Gate.Blocked += Search.CancelForVersionGate;
+        Shown += delegate { if (!SteelTheme.OfflinePreview) update.CheckAsync(CancellationToken.None); };
+        FormClosing += (_, e) => {
+            if (e.CloseReason != CloseReason.UserClosing || SteelPreferences.HideExitNotice()) return;
+            using (ExitNotice notice = new ExitNotice()) {
+                DialogResult answer = notice.ShowDialog(this);
+                if (answer == DialogResult.OK) return;
+                e.Cancel = true; if (answer == DialogResult.Retry) WindowState = FormWindowState.Minimized;
+            }
+        };
+    }
+    void AddPage(string title, Control page) { Pages.TabPages.Add(new TabPage(title) { Controls = { page } }); }
+    void VersionChanged() {
+        if (!IsHandleCreated || IsDisposed) return;
+        try { BeginInvoke(new Action(() => { foreach (SessionLoginPanel login in Logins) login.RefreshVersionState(); Search.RefreshVersionState(); })); } catch (InvalidOperationException) { }
+    }
+    protected override void Dispose(bool disposing) {
+        if (disposing) { Update.Changed -= VersionChanged; Update.Gate.Blocked -= Search.CancelForVersionGate; }
+        base.Dispose(disposing);
+        if (disposing) { Sessions[2].Dispose(); Update.Dispose(); }
+    }
+}
