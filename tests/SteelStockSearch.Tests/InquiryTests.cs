@@ -13,12 +13,12 @@ public class InquiryTests {
             DataGridView grid = Ui.Grid(panel, "全部货源");
             int row = grid.Rows.Cast<DataGridViewRow>().First(r => ((StockRow)r.DataBoundItem).商家 == "华北管业").Index;
             Ui.AnswerDialog<InquiryDialog>(d => { Ui.Find<CheckBox>(d).Checked = true; Ui.Find<TextBox>(d).Text = "报价4750含税"; Ui.Click(d, "保存记录"); });
-            grid.GetType().GetMethod("OnCellDoubleClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(1, row) });
+            Ui.Raise(grid, "OnCellDoubleClick", 1, row);
             Ui.Find<TextBox>(panel, t => t.Parent is RoundedInputPanel && t.Parent.Parent.Name == "LocalSearchTools").Text = "4750含税"; Ui.Click(panel, "搜索");
             Assert.Equal(new[] { "华北管业" }, grid.Rows.Cast<DataGridViewRow>().Select(r => ((StockRow)r.DataBoundItem).商家).Distinct());
             Assert.Equal("已询过价", ((StockRow)grid.Rows[0].DataBoundItem).标记);
             Ui.AnswerDialog<InquiryDialog>(d => Ui.Click(d, "清除记录"));
-            grid.GetType().GetMethod("OnCellDoubleClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(grid, new object[] { new DataGridViewCellEventArgs(1, 0) });
+            Ui.Raise(grid, "OnCellDoubleClick", 1, 0);
             Assert.Null(new InquiryStore().Get("华北管业"));
         }
     }
