@@ -45,6 +45,7 @@ static class Ui {
         if (wfggw != null) Task.Run(() => sessions[0].LoginAsync(new SiteClient(wfggw, null, (t, c) => Task.FromResult(0)), "steel01", "pass01", CancellationToken.None)).Wait();
         if (myssp != null) Task.Run(() => sessions[1].LoginAsync(new MysspClient(c => null, myssp), "13900000001", "pass01", CancellationToken.None)).Wait();
         sessions[2].EnablePublic(new DqzClient(new Answer((r, body) => Answer.Text(dqz(body), "application/json"))));
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var form = new Form { Width = 1300, Height = 900 }; panel = new StockSearchPanel(sessions); form.Controls.Add(panel); form.Show(); Application.DoEvents();
         return form;
     }
