@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true, MaxParallelThreads = 1)]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 sealed class Answer : HttpMessageHandler {
     readonly Func<HttpRequestMessage, string, HttpResponseMessage> reply;
@@ -23,6 +23,17 @@ sealed class Answer : HttpMessageHandler {
 }
 
 static class Ui {
+    // Mono's WinForms posts every continuation to the thread that first made its synchronization context, so all UI tests run on one thread.
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new System.Collections.Concurrent.BlockingCollection<Action>();
+    static Ui() {
+        var thread = new Thread(() => { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); foreach (Action action in Work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA); thread.Start();
+    }
+    internal static void Run(Action body) {
+        Exception error = null;
+        using (var done = new ManualResetEventSlim()) { Work.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } }); done.Wait(); }
+        if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+    }
     internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
     internal static T Find<T>(Control root, Func<T, bool> match = null) where T : Control => All(root).OfType<T>().First(c => match == null || match(c));
     internal static Button Button(Control root, string text) => Find<Button>(root, b => b.Text == text);
@@ -45,14 +56,15 @@ static class Ui {
         if (wfggw != null) Task.Run(() => sessions[0].LoginAsync(new SiteClient(wfggw, null, (t, c) => Task.FromResult(0)), "steel01", "pass01", CancellationToken.None)).Wait();
         if (myssp != null) Task.Run(() => sessions[1].LoginAsync(new MysspClient(c => null, myssp), "13900000001", "pass01", CancellationToken.None)).Wait();
         sessions[2].EnablePublic(new DqzClient(new Answer((r, body) => Answer.Text(dqz(body), "application/json"))));
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var form = new Form { Width = 1300, Height = 900 }; panel = new StockSearchPanel(sessions); form.Controls.Add(panel); form.Show(); Application.DoEvents();
         return form;
     }
     internal static void Search(StockSearchPanel panel, params string[] productSpecs) {
         var rows = All(panel).OfType<SectionNeedRow>().ToList();
         for (int i = 0; i < productSpecs.Length; i++) { string[] parts = productSpecs[i].Split(' '); rows[i].Product.Text = parts[0]; rows[i].Spec.Text = parts[1]; }
-        Click(panel, "一键查询"); Pump(() => Button(panel, "一键查询").Enabled && !Button(panel, "取消本次").Visible);
+        Click(panel, "一键查询");
+        try { Pump(() => Button(panel, "一键查询").Enabled && !Button(panel, "取消本次").Visible); }
+        catch (TimeoutException) { throw new TimeoutException(string.Join(" | ", All(panel).OfType<Label>().Select(l => l.Text))); }
     }
     internal static DataGridView Grid(Control panel, string page) => Find<TabPage>(panel, p => p.Text == page).Controls.OfType<DataGridView>().First();
 }

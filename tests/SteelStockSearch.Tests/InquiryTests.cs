@@ -6,7 +6,7 @@ using Xunit;
 
 public class InquiryTests {
     [Fact]
-    public void NoteSavedFromAllStockIsFoundByLocalSearchAndCleared() {
+    public void NoteSavedFromAllStockIsFoundByLocalSearchAndCleared() => Ui.Run(() => {
         string page1 = Ui.Dqz(Ui.DqzRow("11", "津源钢管", "108*6"), Ui.DqzRow("12", "津源钢管", "108*6.0"), Ui.DqzRow("13", "华北管业", "108*6"));
         using (Form form = Ui.SearchForm(out StockSearchPanel panel, body => body.Contains("pageNo=1") ? page1 : Ui.Dqz())) {
             Ui.Search(panel, "无缝钢管 108×6");
@@ -21,7 +21,7 @@ public class InquiryTests {
             Ui.Raise(grid, "OnCellDoubleClick", 1, 0);
             Assert.Null(new InquiryStore().Get("华北管业"));
         }
-    }
+    });
     [Fact]
     public void StoreForgetsAfter72HoursAndKeepsAnOutsideChange() {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json"); DateTimeOffset now = DateTimeOffset.UtcNow;

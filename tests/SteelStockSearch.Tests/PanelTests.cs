@@ -11,7 +11,7 @@ public class PanelTests {
     static Form Host(Control page) { var form = new Form { Width = 1200, Height = 800 }; form.Controls.Add(page); form.Show(); Application.DoEvents(); return form; }
 
     [Fact]
-    public void PlatformPagesButtonsCallTheirActions() {
+    public void PlatformPagesButtonsCallTheirActions() => Ui.Run(() => {
         int query = 0, contact = 0;
         using (Form a = Host(new PublicPlatformPanel(() => query++))) Ui.Click(a, "前往货源查询");
         using (Form b = Host(new PendingPlatformPanel(() => contact++))) Ui.Click(b, "联系我");
@@ -22,10 +22,10 @@ public class PanelTests {
             window.Pages.SelectedIndex = 3; Application.DoEvents(); Ui.Click(window.Pages.SelectedTab, "前往货源查询");
             Assert.Equal("货源查询", window.Pages.SelectedTab.Text);
         }
-    }
+    });
 
     [Fact]
-    public void SizeListGrowsShrinksClearsAndDeletesRows() {
+    public void SizeListGrowsShrinksClearsAndDeletesRows() => Ui.Run(() => {
         using (Form form = Ui.SearchForm(out StockSearchPanel panel, body => Ui.Dqz())) {
             Func<List<SectionNeedRow>> rows = () => Ui.All(panel).OfType<SectionNeedRow>().ToList();
             Ui.Click(panel, "添加规格"); Assert.Equal(11, rows().Count);
@@ -35,10 +35,10 @@ public class PanelTests {
             rows()[0].Spec.Text = "159×8"; Ui.Click(panel, "清空输入");
             Assert.All(rows(), r => Assert.Equal("", r.Spec.Text));
         }
-    }
+    });
 
     [Fact]
-    public void WeightCalculatorComputesAppendsAndReportsBadInput() {
+    public void WeightCalculatorComputesAppendsAndReportsBadInput() => Ui.Run(() => {
         var calculator = new SteelWeightCalculator();
         using (Form form = Host(calculator)) {
             TextBox[] dimensions = Field<TextBox[]>(calculator, "dimensionBoxes");
@@ -52,10 +52,10 @@ public class PanelTests {
             dimensions[1].Text = "54"; Ui.Click(calculator, "计算重量");
             Assert.Equal("圆管必须满足 2 × 壁厚 < 外径。", Field<Label>(calculator, "errorLabel").Text);
         }
-    }
+    });
 
     [Fact]
-    public void RunningRecordsShowASitesMessageUnderItsFilterOnly() {
+    public void RunningRecordsShowASitesMessageUnderItsFilterOnly() => Ui.Run(() => {
         var sites = new[] { new SearchSession("wfggw", "聊城钢管现货网"), new SearchSession("myssp", "我的钢管") };
         var panel = new RunningRecordsPanel(sites);
         using (Form form = Host(panel)) {
@@ -65,10 +65,10 @@ public class PanelTests {
         }
         var journal = new SessionJournal(); for (int i = 0; i < 520; i++) journal.Add("记录" + i);
         Assert.Equal(500, journal.Snapshot().Length); Assert.Equal("记录20", journal.Snapshot()[0].Message);
-    }
+    });
 
     [Fact]
-    public void ContactPageSaysFeedbackIsNotConfiguredAndShowsTheCheck() {
+    public void ContactPageSaysFeedbackIsNotConfiguredAndShowsTheCheck() => Ui.Run(() => {
         var update = new AppUpdateService(t => Task.FromResult(SiteTests.Manifest("2.32.0.0", "2.32.0.0")), () => DateTimeOffset.UtcNow, u => { }, new Version(2, 32, 0, 0));
         var panel = new AuthorContactPanel(update);
         using (Form form = Host(panel)) {
@@ -78,19 +78,19 @@ public class PanelTests {
             Ui.Find<Button>(panel, b => b.Name == "CheckLatest").PerformClick();
             Ui.Pump(() => Ui.All(panel).OfType<Label>().Any(l => l.Text == "版本验证通过，当前与服务器版本相同。"));
         }
-    }
+    });
 
     [Fact]
-    public void MallTabsAndUserGuide() {
+    public void MallTabsAndUserGuide() => Ui.Run(() => {
         var mall = new SteelMallPanel(); var help = new SteelHelpPanel();
         using (Form a = Host(mall)) using (Form b = Host(help)) {
             Assert.Equal(SteelMallPanel.Categories, Ui.Find<TabControl>(mall).TabPages.Cast<TabPage>().Select(p => p.Text));
             Assert.Contains("一键查询", Ui.Find<RichTextBox>(help).Text);
         }
-    }
+    });
 
     [Fact]
-    public void SoftwareSharingCopiesAndCountsTheDemo() {
+    public void SoftwareSharingCopiesAndCountsTheDemo() => Ui.Run(() => {
         var written = new List<string>(); var model = new SoftwareShareModel();
         using (var dialog = new SoftwareShareDialog(model, written.Add)) {
             dialog.Show(); Application.DoEvents();
@@ -99,5 +99,5 @@ public class PanelTests {
             Ui.Click(dialog, "重置演示"); Assert.Equal(0, model.DemoDownloads);
             Ui.Click(dialog, "模拟 +1"); dialog.Close(); Assert.Equal(0, model.DemoDownloads);
         }
-    }
+    });
 }

@@ -7,7 +7,7 @@ using Xunit;
 
 public class PreviewTests {
     [Fact]
-    public void PlanSceneShowsThreeSyntheticBatchesNewestFirst() {
+    public void PlanSceneShowsThreeSyntheticBatchesNewestFirst() => Ui.Run(() => {
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), before = Environment.CurrentDirectory; Directory.CreateDirectory(folder);
         int fetched = 0; SteelTheme.OfflinePreview = true;
         try {
@@ -20,11 +20,11 @@ public class PreviewTests {
             Assert.Equal(new[] { "synthetic-plan.json" }, Directory.GetFiles(folder).Select(Path.GetFileName));
             Assert.Equal(0, fetched);
         } finally { SteelTheme.OfflinePreview = false; Environment.CurrentDirectory = before; }
-    }
+    });
 
     [Fact]
-    public void UnknownSceneIsRefused() {
+    public void UnknownSceneIsRefused() => Ui.Run(() => {
         Assert.Equal(2, Program.Main(new[] { "--offline-preview", "no-such-scene" }));
         Assert.False(SteelTheme.OfflinePreview);
-    }
+    });
 }

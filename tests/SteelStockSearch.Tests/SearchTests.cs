@@ -33,7 +33,7 @@ public class SearchTests {
     static string Status(StockSearchPanel panel) => string.Join("\n", Ui.All(panel).OfType<Label>().Select(l => l.Text));
 
     [Fact]
-    public void SearchFillsSuppliersAndAllStockFromEachSourceAndAnInvalidRowStopsTheBatch() {
+    public void SearchFillsSuppliersAndAllStockFromEachSourceAndAnInvalidRowStopsTheBatch() => Ui.Run(() => {
         Answer wfggw = Wfggw(), myssp = Myssp();
         using (Form form = Ui.SearchForm(out StockSearchPanel panel, Dqz, wfggw, myssp)) {
             Ui.Search(panel, "无缝钢管 108×6");
@@ -47,10 +47,10 @@ public class SearchTests {
             Assert.Contains("DN为公称口径", Status(panel)); Assert.Equal(sent, wfggw.Requests.Count + myssp.Requests.Count);
             Assert.Equal(4, Stock(Ui.Grid(panel, "全部货源")).Count());
         }
-    }
+    });
 
     [Fact]
-    public void CancelledSearchResumesWithTheRemainingPages() {
+    public void CancelledSearchResumesWithTheRemainingPages() => Ui.Run(() => {
         string page1 = Ui.Dqz(Ui.DqzRow("51", "永信钢管", "108*6"), Ui.DqzRow("52", "利达管业", "108*6"), Ui.DqzRow("53", "华达钢管厂", "108*6")), page2 = Ui.Dqz(Ui.DqzRow("54", "顺达", "108*6"));
         using (Form form = Ui.SearchForm(out StockSearchPanel panel, body => body.Contains("pageNo=1") ? page1 : body.Contains("pageNo=2") ? page2 : Ui.Dqz())) {
             Ui.All(panel).OfType<SectionNeedRow>().First().Spec.Text = "108×6";
@@ -60,10 +60,10 @@ public class SearchTests {
             Ui.Click(panel, "继续未完成查询"); Ui.Pump(() => Stock(Ui.Grid(panel, "全部货源")).Count() == 4 && Ui.Button(panel, "一键查询").Enabled);
             Assert.False(Ui.Button(panel, "继续未完成查询").Enabled);
         }
-    }
+    });
 
     [Fact]
-    public void FiltersNarrowTheRowsAndShowAllRestoresThem() {
+    public void FiltersNarrowTheRowsAndShowAllRestoresThem() => Ui.Run(() => {
         using (Form form = Ui.SearchForm(out StockSearchPanel panel, Dqz, Wfggw())) {
             Ui.Search(panel, "无缝钢管 108×6", "无缝钢管 159×8");
             DataGridView grid = Ui.Grid(panel, "全部货源"); Ui.Click(panel, "全部货源");
@@ -75,7 +75,7 @@ public class SearchTests {
             Assert.Equal(new[] { "利达管业" }, Stock(grid).Select(s => s.商家).Distinct());
             Ui.Click(panel, "显示全部"); Assert.Equal(4, Stock(grid).Count());
         }
-    }
+    });
 
     static string Xlsx(params string[] cells) {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
@@ -89,7 +89,7 @@ public class SearchTests {
     }
 
     [Fact]
-    public void FileImportFillsTheRowsAndOver200IsRefusedWhole() {
+    public void FileImportFillsTheRowsAndOver200IsRefusedWhole() => Ui.Run(() => {
         string text = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt"), many = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
         File.WriteAllText(text, "品名：无缝钢管 108×6 材质：20#\n方管 100*50*5\n");
         File.WriteAllText(many, string.Join("\n", Enumerable.Range(1, 201).Select(i => (100 + i) + "×6")));
@@ -103,10 +103,10 @@ public class SearchTests {
             chosen = many; Ui.Click(panel, "导入文件"); Ui.Pump(() => Ui.Button(panel, "导入文件").Enabled);
             Assert.Equal(new[] { " 159×8", "槽钢 20a" }, specs()); Assert.Contains("超过200条安全上限", Status(panel));
         }
-    }
+    });
 
     [Fact]
-    public void ComparisonPlanAddsOnceSavesEditsDeletesAndReloads() {
+    public void ComparisonPlanAddsOnceSavesEditsDeletesAndReloads() => Ui.Run(() => {
         string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SteelStockSearch", "inquiry-plan.json");
         if (File.Exists(file)) File.Delete(file);
         using (Form form = Ui.SearchForm(out StockSearchPanel panel, Dqz)) {
@@ -127,5 +127,5 @@ public class SearchTests {
             Ui.Raise(grid, "OnCellContentClick", grid.Columns["AddInquiryPlan"].Index, 0); Ui.Click(panel, "对比结果"); Ui.Click(panel, "清空全部记录");
             Assert.Empty(new InquiryPlanStore().List()); Assert.Empty(new InquiryPlanStore().Batches());
         }
-    }
+    });
 }

@@ -79,13 +79,13 @@ public class SiteTests {
     }
 
     [Fact]
-    public void EmptyFieldsAreRefusedByTheLoginPanel() {
+    public void EmptyFieldsAreRefusedByTheLoginPanel() => Ui.Run(() => {
         using (var form = new Form()) {
             var panel = new SessionLoginPanel(new SearchSession("wfggw", "聊城钢管现货网")); form.Controls.Add(panel); form.Show();
             Ui.Click(panel, "登录网站"); Application.DoEvents();
             Assert.Equal("登录失败，请输入账号和密码。", Ui.Find<Label>(panel, l => l.Name == "LoginFeedback").Text);
         }
-    }
+    });
 
     // 我的钢管 as MysspClient reads it: companies per account, a token per chosen company, own listings and their update.
     sealed class Myssp {

@@ -6,24 +6,24 @@ using Xunit;
 
 public class StartTests {
     [Fact]
-    public void MainWindowHoldsEveryPageAndJoinsSessionsToTheGate() {
+    public void MainWindowHoldsEveryPageAndJoinsSessionsToTheGate() => Ui.Run(() => {
         var update = new AppUpdateService(token => Task.FromResult(new byte[0]), () => DateTimeOffset.UtcNow, url => { }, new Version(1, 0));
         using (var window = new MainWindow(update)) {
             Assert.Equal(new[] { "货源查询", "聊城钢管现货网", "我的钢管", "大邱庄现货网", "联系我添加平台", "运行记录", "项目商城", "使用指南", "联系我", "版本验证" }, window.Pages.TabPages.Cast<TabPage>().Select(p => p.Text));
             Assert.All(window.Sessions, s => Assert.Same(update.Gate, s.NetworkGate));
             Assert.True(window.Sessions[2].Client is DqzClient);
         }
-    }
+    });
 
     [Fact]
-    public void ClosingAsksFirstAndHonoursEachAnswer() {
+    public void ClosingAsksFirstAndHonoursEachAnswer() => Ui.Run(() => {
         using (var window = new MainWindow(new AppUpdateService(token => Task.FromResult(new byte[0]), () => DateTimeOffset.UtcNow, url => { }, new Version(1, 0)))) {
             window.Show();
             Assert.True(CloseAnswering(window, "ExitCancel"));
             Assert.True(CloseAnswering(window, "ExitMinimize"));
             Assert.False(CloseAnswering(window, "ExitConfirm"));
         }
-    }
+    });
     static bool CloseAnswering(Form window, string button) {
         using (var timer = new Timer { Interval = 100 }) {
             timer.Tick += delegate { ExitNotice notice = Application.OpenForms.OfType<ExitNotice>().FirstOrDefault(); if (notice != null && notice.Visible) { timer.Stop(); ((Button)notice.Controls.Find(button, true)[0]).PerformClick(); } };
