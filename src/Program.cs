@@ -17,7 +17,7 @@ internal static class Program {
         { "filtered", w => { w.Search.PreparePreview(true); w.Search.PrepareFilteredPreview(); } },
         { "supplier-fold", w => { w.Search.PreparePreview(true); w.Search.PrepareSupplierFoldPreview(); } },
         { "compact", w => w.Search.PrepareCompactStockPreview(false) }, { "compact-all", w => w.Search.PrepareCompactStockPreview(true) },
-        { "weight", w => { w.Search.PreparePreview(true); ((Button)w.Search.Controls.Find("OpenWeightCalculator", true)[0]).PerformClick(); FindCalculator(w.Search).PreparePreview(); } },
+        { "weight", w => { w.Search.PreparePreview(true); ((Button)w.Search.Controls.Find("OpenWeightCalculator", true)[0]).PerformClick(); ((SteelWeightCalculator)w.Search.Controls.Find("SteelWeightCalculator", true)[0]).PreparePreview(); } },
         { "login", w => { w.Pages.SelectedIndex = 1; w.Logins[0].PreparePreview(); w.Logins[0].PreviewStatus(false); } },
         { "login-longest", w => { w.Pages.SelectedIndex = 1; w.Logins[0].PreparePreview(); w.Logins[0].PreviewStatus(true); } },
         { "records", w => { w.Pages.SelectedIndex = 5; w.Records.PreparePreview(); } },
@@ -36,7 +36,6 @@ internal static class Program {
         }
         return 0;
     }
-    static SteelWeightCalculator FindCalculator(Control root) { foreach (Control child in root.Controls) { SteelWeightCalculator found = child as SteelWeightCalculator ?? FindCalculator(child); if (found != null) return found; } return null; }
 }
 
 internal sealed class MainWindow : Form {
