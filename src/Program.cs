@@ -39,14 +39,14 @@ internal static class Program {
 }
 
 internal sealed class MainWindow : Form {
-    internal readonly AppUpdateService Update;
+    internal readonly AppUpdateService UpdateService;
     internal readonly SearchSession[] Sessions = { new SearchSession("wfggw", "聊城钢管现货网"), new SearchSession("myssp", "我的钢管"), new SearchSession("dqz", "大邱庄现货网") };
     internal readonly TabControl Pages = new TabControl { Name = "MainPages", Dock = DockStyle.Fill };
     internal readonly SessionLoginPanel[] Logins;
     internal readonly StockSearchPanel Search;
     internal readonly RunningRecordsPanel Records;
     internal MainWindow(AppUpdateService update) {
-        Update = update; Text = "钢管现货查询"; Size = new System.Drawing.Size(1280, 860); StartPosition = FormStartPosition.CenterScreen;
+        UpdateService = update; Text = "钢管现货查询"; Size = new System.Drawing.Size(1280, 860); StartPosition = FormStartPosition.CenterScreen;
         foreach (SearchSession session in Sessions) session.AttachVersionGate(update.Gate);
         Sessions[2].EnablePublic(new DqzClient(Sessions[2].GuardTransport(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })));
         Search = new StockSearchPanel(Sessions); Logins = Sessions.Take(2).Select(s => new SessionLoginPanel(s)).ToArray();
@@ -75,8 +75,8 @@ internal sealed class MainWindow : Form {
         try { BeginInvoke(new Action(() => { foreach (SessionLoginPanel login in Logins) login.RefreshVersionState(); Search.RefreshVersionState(); })); } catch (InvalidOperationException) { }
     }
     protected override void Dispose(bool disposing) {
-        if (disposing) { Update.Changed -= VersionChanged; Update.Gate.Blocked -= Search.CancelForVersionGate; }
+        if (disposing) { UpdateService.Changed -= VersionChanged; UpdateService.Gate.Blocked -= Search.CancelForVersionGate; }
         base.Dispose(disposing);
-        if (disposing) { Sessions[2].Dispose(); Update.Dispose(); }
+        if (disposing) { Sessions[2].Dispose(); UpdateService.Dispose(); }
     }
 }
