@@ -148,7 +148,9 @@ static class StubServer {
     static string Get(JsonNode row, string key) => row[key]?.GetValue<string>() ?? "";
     static IEnumerable<JsonNode> Rows(string site) => stock[site].AsArray();
     static decimal[] Numbers(string spec) => Regex.Split(spec.Replace("Φ", "").Replace("φ", ""), @"\s*[×xX*]\s*").Select(x => decimal.TryParse(x, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal d) ? d : -1).ToArray();
-    static bool Same(string value, string wanted) => wanted.Length == 0 || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal a) && decimal.TryParse(wanted, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal b) && a == b;
+    static bool Is(decimal value, string wanted) => wanted.Length == 0 || decimal.TryParse(wanted, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal w) && value == w;
+    // A square or rectangular size matches its two sides in either order.
+    static bool Sides(decimal[] n, string a, string b) => n.Length >= 2 && (Is(n[0], a) && Is(n[1], b) || Is(n[1], a) && Is(n[0], b));
     static bool Has(string text, string wanted) => string.IsNullOrEmpty(wanted) || text.Contains(wanted, StringComparison.OrdinalIgnoreCase);
     static string Square(string product) => product.Replace("方矩管", "方管").Replace("矩形管", "方管");
     static string Alias(string product) => product == "方管" || product == "矩形管" ? "方矩管" : product;
@@ -185,8 +187,8 @@ static class StubServer {
             if (user == null) return Redirect("/User/Login");
             bool square = query.ContainsKey("p");
             IEnumerable<JsonNode> found = Rows("wfggw").Where(r => square
-                ? Square(Get(r, "product")).Contains(Square(query["p"])) && Numbers(Get(r, "spec")) is var n && n.Length >= 2 && (Same(n[0].ToString(CultureInfo.InvariantCulture), query.GetValueOrDefault("g0", "")) && Same(n[1].ToString(CultureInfo.InvariantCulture), query.GetValueOrDefault("g1", "")) || Same(n[1].ToString(CultureInfo.InvariantCulture), query.GetValueOrDefault("g0", "")) && Same(n[0].ToString(CultureInfo.InvariantCulture), query.GetValueOrDefault("g1", "")))
-                : Has(Get(r, "product"), query.GetValueOrDefault("title")) && Numbers(Get(r, "spec")) is var m && m.Length == 2 && Same(m[0].ToString(CultureInfo.InvariantCulture), query.GetValueOrDefault("koujing", "")) && Same(m[1].ToString(CultureInfo.InvariantCulture), query.GetValueOrDefault("bihou", ""))
+                ? Square(Get(r, "product")).Contains(Square(query["p"])) && Sides(Numbers(Get(r, "spec")), query.GetValueOrDefault("g0", ""), query.GetValueOrDefault("g1", ""))
+                : Has(Get(r, "product"), query.GetValueOrDefault("title")) && Numbers(Get(r, "spec")) is var m && m.Length == 2 && Is(m[0], query.GetValueOrDefault("koujing", "")) && Is(m[1], query.GetValueOrDefault("bihou", ""))
                     && Has(Get(r, "material"), query.GetValueOrDefault("material")) && Has(Get(r, "company"), query.GetValueOrDefault("editor")) && (query.GetValueOrDefault("ClassID") != "0" || Get(r, "type") == "现"));
             List<JsonNode> all = found.ToList();
             int page = int.TryParse(query.GetValueOrDefault("page"), out int p) && p > 0 ? p : 1, pages = (all.Count + 2) / 3;
@@ -226,9 +228,9 @@ static class StubServer {
             string S(string key) => request[key]?.ToString() ?? "";
             int size = int.TryParse(S("customerSize"), out int c) && c > 0 && c <= 50 ? c : 50, current = int.TryParse(S("current"), out int q) && q > 0 ? q : 1;
             List<JsonNode> all = Rows("myssp").Where(r => Has(Alias(Get(r, "product")), Alias(S("name"))) && Has(Get(r, "material"), S("steelGrade")) && Has(Get(r, "origin"), S("origin")) && Has(Get(r, "company"), S("supplier")) && Numbers(Get(r, "spec")) is var n && n.Length > 0
-                && (S("long").Length > 0 ? n.Length >= 2 && (Same(n[0].ToString(CultureInfo.InvariantCulture), S("long")) && Same(n[1].ToString(CultureInfo.InvariantCulture), S("width")) || Same(n[1].ToString(CultureInfo.InvariantCulture), S("long")) && Same(n[0].ToString(CultureInfo.InvariantCulture), S("width")))
-                    : S("diameter").Length > 0 ? n.Length == 1 && Same(n[0].ToString(CultureInfo.InvariantCulture), S("diameter"))
-                    : n.Length == 2 && Same(n[0].ToString(CultureInfo.InvariantCulture), S("specifications")) && Same(n[1].ToString(CultureInfo.InvariantCulture), S("size")))).ToList();
+                && (S("long").Length > 0 ? Sides(n, S("long"), S("width"))
+                    : S("diameter").Length > 0 ? n.Length == 1 && Is(n[0], S("diameter"))
+                    : n.Length == 2 && Is(n[0], S("specifications")) && Is(n[1], S("size")))).ToList();
             var list = all.Skip((current - 1) * size).Take(size).Select(r => new { compId = Get(r, "companyId"), supplier = Get(r, "company"), specifications = Get(r, "spec"), name = Get(r, "product"), steelGrade = Get(r, "material"), origin = Get(r, "origin"), num = Get(r, "qty"), contactIn = Get(r, "phone"), contactPhone = Get(r, "mobile"), updateAt = Get(r, "updated"), warehouseLocation = Get(r, "warehouse") });
             return Json(new { code = "200", data = new { list, total = all.Count, size, current } });
         }
