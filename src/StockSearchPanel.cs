@@ -617,7 +617,9 @@ var owned=cursors.Where(x=>x.Session==session).ToArray();int rows=loaded.Count(x
  /// Saves only when the checkbox is a bool and the note is a string or empty. Otherwise the row is
  /// rebound to the stored values.
  /// </summary>
- void PlanValueChanged(object sender,DataGridViewCellEventArgs e){if(!ValidPlanEvent(e)||(e.ColumnIndex!=2&&e.ColumnIndex!=3))return;DataGridViewRow row=plans.Rows[e.RowIndex];InquiryPlanItem item=row.Tag as InquiryPlanItem;if(item==null)return;object quoted=row.Cells[2].Value,note=row.Cells[3].Value;if(!(quoted is bool)||(note!=null&&!(note is string))){BindPlan(item.Id);status.Text="输入类型无效，已恢复原值。";return;}SavePlan(item.Id,(bool)quoted,(string)note??"");}
+ void PlanValueChanged(object sender,DataGridViewCellEventArgs e){if(!ValidPlanEvent(e)||(e.ColumnIndex!=2&&e.ColumnIndex!=3))return;DataGridViewRow row=plans.Rows[e.RowIndex];InquiryPlanItem item=row.Tag as InquiryPlanItem;if(item==null)return;object quoted=row.Cells[2].Value,note=row.Cells[3].Value;if(!(quoted is bool)||(note!=null&&!(note is string))){BindPlan(item.Id);status.Text="输入类型无效，已恢复原值。";return;}
+  // SavePlan rebuilds every row, so it waits until the grid has finished the key or click that committed the edit.
+  BeginInvoke(new Action(()=>SavePlan(item.Id,(bool)quoted,(string)note??"")));}
  void AllStockDoubleClick(object sender,DataGridViewCellEventArgs e){StockRow s=binding||closing||inquiries==null||e.RowIndex<0||e.RowIndex>=grid.Rows.Count?null:grid.Rows[e.RowIndex].DataBoundItem as StockRow;if(s==null)return;
   try{using(InquiryDialog dialog=new InquiryDialog(s.商家,s.规格,inquiries.Get(s.商家))){if(dialog.ShowDialog(FindForm())!=DialogResult.OK)return;inquiries.Save(s.商家,dialog.Quoted,dialog.Note);}RefreshInquiries();}catch(Exception ex){status.Text=ex.Message;}}
  void AllStockClick(object sender,DataGridViewCellEventArgs e){if(binding||closing||e.RowIndex<0||e.RowIndex>=grid.Rows.Count||e.ColumnIndex<0||e.ColumnIndex>=grid.Columns.Count)return;if(grid.Columns[e.ColumnIndex].Name=="AddInquiryPlan")AddStockToPlan(grid.Rows[e.RowIndex].DataBoundItem as StockRow);}

@@ -118,9 +118,12 @@ public class SearchTests {
             Assert.Equal(2, new InquiryPlanStore().List().Count); Assert.Single(new InquiryPlanStore().Batches());
             Func<DataGridViewRow> detail = () => plans.Rows.Cast<DataGridViewRow>().First(r => r.Tag is InquiryPlanItem);
             if (!plans.Rows.Cast<DataGridViewRow>().Any(r => r.Tag is InquiryPlanItem)) Ui.Raise(plans, "OnCellClick", 0, 0);
-            detail().Cells[2].Value = true; detail().Cells[3].Value = "含税4700";
+            detail().Cells[2].Value = true; detail().Cells[3].Value = "含税4700"; Application.DoEvents();
             InquiryPlanItem saved = new InquiryPlanStore().List().First(x => x.Id == ((InquiryPlanItem)detail().Tag).Id);
             Assert.True(saved.Quoted); Assert.Equal("含税4700", saved.PriceNote);
+            Ui.Click(panel, "对比结果"); plans.CurrentCell = detail().Cells[3]; plans.BeginEdit(true); plans.EditingControl.Text = "含税4800";
+            typeof(DataGridView).GetMethod("ProcessDialogKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(plans, new object[] { Keys.Enter });
+            Ui.Pump(() => new InquiryPlanStore().List().Any(x => x.PriceNote == "含税4800") && (string)detail().Cells[3].Value == "含税4800");
             Ui.Raise(plans, "OnCellContentClick", 1, detail().Index); Assert.Single(new InquiryPlanStore().List());
             Ui.Raise(plans, "OnCellContentClick", 1, plans.Rows.Cast<DataGridViewRow>().First(r => r.Tag != null && r.Tag.GetType().Name == "DeleteBatchAction").Index);
             Assert.Empty(new InquiryPlanStore().Batches());
