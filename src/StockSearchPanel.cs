@@ -341,7 +341,7 @@ summary.Text="正在更新已加载结果……";RefreshPlatformFilters(false);g
  /// </summary>
  void UpdateButtons(){if(closing||IsDisposed)return;search.Enabled=!busy&&!importing&&sessions.All(x=>x.VersionAllowed)&&Eligible(sessions).Length>0;next.Enabled=!busy&&!importing&&sessions.All(x=>x.VersionAllowed)&&resumable&&cursors.Any(x=>Valid(x)&&x.More&&x.Error==null&&x.StoppedBySource==null);stop.Visible=busy;stop.Enabled=busy&&round!=null&&!round.IsCancellationRequested;needCards.Enabled=add.Enabled=reduce.Enabled=clear.Enabled=importImage.Enabled=importFile.Enabled=!busy&&!importing;}
  internal void CancelForVersionGate(){try{if(round!=null)round.Cancel();}catch(ObjectDisposedException){}}
- internal void RefreshVersionState(){UpdateButtons();if(sessions.Any(x=>!x.VersionAllowed))sources.Text=status.Text="版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查";}
+ internal void RefreshVersionState(){UpdateButtons();if(sessions.Any(x=>!x.VersionAllowed))sources.Text=status.Text="版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查";else if(sources.Text==AppVersionGate.BlockedMessage){status.Text="填写规格即可查询大邱庄公开货源；另两站需先登录账号。";LoginChanged();}}
  /// <summary>
  /// Re-posts itself to the UI thread. If the handle is being destroyed, BeginInvoke throws
  /// InvalidOperationException and the change is dropped.

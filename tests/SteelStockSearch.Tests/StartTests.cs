@@ -7,8 +7,10 @@ using Xunit;
 public class StartTests {
     [Fact]
     public void MainWindowHoldsEveryPageAndJoinsSessionsToTheGate() => Ui.Run(() => {
-        var update = new AppUpdateService(token => Task.FromResult(new byte[0]), () => DateTimeOffset.UtcNow, url => { }, new Version(1, 0));
+        var update = new AppUpdateService(token => Task.FromResult(SiteTests.Manifest("2.32.0.0", "2.32.0.0")), () => DateTimeOffset.UtcNow, url => { }, new Version(2, 32, 0, 0));
         using (var window = new MainWindow(update)) {
+            window.Show(); Ui.Pump(() => update.State == AppUpdateState.Current); Application.DoEvents();
+            Assert.DoesNotContain(Ui.All(window.Search).OfType<Label>(), l => l.Text.Contains(AppVersionGate.BlockedMessage));
             Assert.Equal(new[] { "货源查询", "聊城钢管现货网", "我的钢管", "大邱庄现货网", "联系我添加平台", "运行记录", "项目商城", "使用指南", "联系我", "版本验证" }, window.Pages.TabPages.Cast<TabPage>().Select(p => p.Text));
             Assert.All(window.Sessions, s => Assert.Same(update.Gate, s.NetworkGate));
             Assert.True(window.Sessions[2].Client is DqzClient);
