@@ -45,6 +45,7 @@ internal sealed class MainWindow : Form {
     internal readonly SessionLoginPanel[] Logins;
     internal readonly StockSearchPanel Search;
     internal readonly RunningRecordsPanel Records;
+    internal readonly System.Windows.Forms.Timer VersionRecheck = new System.Windows.Forms.Timer { Interval = 5 * 60 * 1000 };
     internal MainWindow(AppUpdateService update) {
         UpdateService = update; Text = "钢管现货查询"; Size = new System.Drawing.Size(1280, 860); StartPosition = FormStartPosition.CenterScreen;
         foreach (SearchSession session in Sessions) session.AttachVersionGate(update.Gate);
@@ -59,7 +60,8 @@ internal sealed class MainWindow : Form {
         AddPage("联系我", contact); AddPage("版本验证", new AppUpdatePanel(update, Close));
         Controls.Add(Pages);
         update.Changed += VersionChanged; update.Gate.Blocked += Search.CancelForVersionGate;
-        Shown += delegate { if (!SteelTheme.OfflinePreview) update.CheckAsync(CancellationToken.None); };
+        VersionRecheck.Tick += delegate { update.CheckAsync(CancellationToken.None); };
+        Shown += delegate { if (!SteelTheme.OfflinePreview) { update.CheckAsync(CancellationToken.None); VersionRecheck.Start(); } };
         FormClosing += (_, e) => {
             if (e.CloseReason != CloseReason.UserClosing || SteelPreferences.HideExitNotice()) return;
             using (ExitNotice notice = new ExitNotice()) {
@@ -75,7 +77,7 @@ internal sealed class MainWindow : Form {
         try { BeginInvoke(new Action(() => { foreach (SessionLoginPanel login in Logins) login.RefreshVersionState(); Search.RefreshVersionState(); })); } catch (InvalidOperationException) { }
     }
     protected override void Dispose(bool disposing) {
-        if (disposing) { UpdateService.Changed -= VersionChanged; UpdateService.Gate.Blocked -= Search.CancelForVersionGate; }
+        if (disposing) { VersionRecheck.Dispose(); UpdateService.Changed -= VersionChanged; UpdateService.Gate.Blocked -= Search.CancelForVersionGate; }
         base.Dispose(disposing);
         if (disposing) { Sessions[2].Dispose(); UpdateService.Dispose(); }
     }

@@ -18,6 +18,19 @@ public class StartTests {
     });
 
     [Fact]
+    public void VersionIsCheckedAgainInsideTheVerificationAndARaisedMinimumStillBlocks() => Ui.Run(() => {
+        DateTimeOffset now = DateTimeOffset.UtcNow; string minimum = "2.32.0.0"; int fetched = 0;
+        var update = new AppUpdateService(token => { fetched++; return Task.FromResult(SiteTests.Manifest(minimum, minimum)); }, () => now, url => { }, new Version(2, 32, 0, 0));
+        using (var window = new MainWindow(update)) {
+            Assert.True(window.VersionRecheck.Interval < 15 * 60 * 1000); window.VersionRecheck.Interval = 100; window.Show();
+            for (int i = 1; i <= 3; i++) { Ui.Pump(() => fetched > i && update.State == AppUpdateState.Current); now = now.AddMinutes(10); }
+            Assert.All(window.Sessions, s => Assert.True(s.VersionAllowed));
+            minimum = "2.33.0.0"; Ui.Pump(() => update.State == AppUpdateState.RequiredUpdate);
+            Assert.All(window.Sessions, s => Assert.False(s.VersionAllowed));
+        }
+    });
+
+    [Fact]
     public void ClosingAsksFirstAndHonoursEachAnswer() => Ui.Run(() => {
         using (var window = new MainWindow(new AppUpdateService(token => Task.FromResult(new byte[0]), () => DateTimeOffset.UtcNow, url => { }, new Version(1, 0)))) {
             window.Show();
