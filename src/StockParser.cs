@@ -76,6 +76,7 @@ static class StockParser
         if (rows.Count == 0 && legitimateNoResults) return rows;
         if (rows.Count == 0 && hasLoginControls) throw new InvalidOperationException("搜索页面含登录控件且无可验证货源，请核对登录和会员权限。");
         if (rows.Count == 0 && !html.Contains("搜索结果")) throw new InvalidOperationException("未取得搜索结果页，可能需要登录或会员权限。");
+        if (rows.Count == 0) throw new InvalidOperationException("官网结果行结构变化，已停止，未将空页当作无货。");
         return rows;
     }
 
