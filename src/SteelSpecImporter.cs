@@ -169,9 +169,9 @@ internal static class SteelSpecImporter {
                     add("【工作表：" + (string)item.Attribute("name") + "】");
                     foreach (XElement row in Xml(archive.GetEntry(target), token).Descendants(sheet + "row")) {
                         List<string> values = new List<string>();
-                        // Formula cells are left out entirely, so later columns shift left.
-                        // Numeric and other untyped cells add "", which keeps their position.
-                        foreach (XElement cell in row.Elements(sheet + "c")) if (cell.Element(sheet + "f") == null) {
+                        // A formula cell gives its cached text result (t="str"). Numeric and
+                        // other untyped cells add "", which keeps their position.
+                        foreach (XElement cell in row.Elements(sheet + "c")) {
                             string type = (string)cell.Attribute("t"), value = "";
                             // Rich inline text is joined from all of its runs, as shared strings
                             // are above.
