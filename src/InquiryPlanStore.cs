@@ -62,7 +62,7 @@ internal sealed class InquiryPlanStore {
     /// This uses the first batch in stored order, or null when there are none, which creates a new
     /// batch.
     /// </summary>
-    internal InquiryPlanItem Add(StockRow stock, out bool duplicate) { return Add(Batches().Select(x => x.Id).FirstOrDefault(), stock, out duplicate); }
+    internal InquiryPlanItem Add(StockRow stock, out bool duplicate) { lock (gate) return Add(Batches().Select(x => x.Id).FirstOrDefault(), stock, out duplicate); }
     internal InquiryPlanItem Add(string batchId, StockRow stock, out bool duplicate) {
         lock (gate) {
             var next = Batches(); var implicitBatch = batchId == null; if (!implicitBatch && !next.Any(x => x.Id == batchId)) throw new InvalidOperationException("目标询价批次不存在。");

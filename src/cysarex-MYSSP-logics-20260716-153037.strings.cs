@@ -92,7 +92,7 @@ for(int attempt=0;attempt<4;attempt++){
 if(attempt>0)await Task.Delay(TimeSpan.FromSeconds(3),token);
 object[] current=await List(token);
 // Beijing date, UTC plus eight: 2026-07-16 17:00 UTC gives "2026-07-17".
-var today=DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(8)).ToString("yyyy-MM-dd");
+var today=DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(8)).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture);
 if(DatesAreToday(current,today)){log("网站返回成功，重新查询的首屏库存日期均为北京时间今天。日期仅显示到天，同日刷新无法证明时间变化。");return;}
 }
 throw new InvalidOperationException("更新请求已发一次，但首屏日期未全部变为今天，已停止，不重发。");
