@@ -17,6 +17,7 @@ public class RulesTests {
         Assert.Equal("壁厚必须小于外径的一半", Spec("20×10", "无缝钢管")); Assert.Equal("20×9.99", Spec("20×9.99", "无缝钢管"));
         Assert.Equal("20a", Spec("20a", "槽钢")); Assert.True(SteelSectionSpec.Parse("槽20a", "", "").ModelOnly);
         Assert.Equal("Φ25", Spec("Φ25", "圆钢"));
+        Assert.Equal("方管", SteelSectionSpec.Parse("100×50×3", "", "椭圆管").Category);
     }
 
     [Fact]
@@ -46,6 +47,7 @@ public class RulesTests {
         Assert.Throws<InvalidOperationException>(() => StockParser.Parse(Row.Replace("<td>库</td>", "")));
         Assert.Empty(StockParser.Parse("页次：1/0页"));
         Assert.Throws<InvalidOperationException>(() => StockParser.Parse("<html>维护中</html>"));
+        Assert.Throws<InvalidOperationException>(() => StockParser.Parse("<h2>搜索结果</h2><table><tr><th>类型</th></tr></table>"));
         var current = new Uri("https://www.wfggw.cn/Resources/Search?page=1");
         Assert.Equal("https://www.wfggw.cn/Resources/Search?page=2", StockParser.NextUrl("<a href=\"/Resources/Search?page=2\">下一页</a><a href=\"/Resources/Search?page=2\">下一页</a>", current).AbsoluteUri);
         Assert.Throws<InvalidOperationException>(() => StockParser.NextUrl("<a href=\"/Resources/Search?page=2\">下一页</a><a href=\"/Resources/Search?page=3\">下一页</a>", current));

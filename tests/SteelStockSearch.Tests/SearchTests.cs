@@ -83,7 +83,7 @@ public class SearchTests {
             void Put(string name, string text) { using (var w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(text); }
             Put("xl/workbook.xml", "<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"规格\" r:id=\"rId1\"/></sheets></workbook>");
             Put("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
-            Put("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>" + string.Concat(cells.Select(c => "<row><c t=\"inlineStr\"><is><t>" + c + "</t></is></c></row>")) + "</sheetData></worksheet>");
+            Put("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>" + string.Concat(cells.Select(c => "<row>" + (c.StartsWith("<c") ? c : "<c t=\"inlineStr\"><is><t>" + c + "</t></is></c>") + "</row>")) + "</sheetData></worksheet>");
         }
         return path;
     }
@@ -98,7 +98,7 @@ public class SearchTests {
             Func<string[]> specs = () => Ui.All(panel).OfType<SectionNeedRow>().Where(r => r.Spec.Text.Length > 0).Select(r => r.Product.Text + " " + r.Spec.Text).ToArray();
             chosen = text; Ui.Click(panel, "导入文件"); Ui.Pump(() => Ui.Button(panel, "导入文件").Enabled);
             Assert.Equal(new[] { "无缝钢管 108×6", "方管 100*50*5" }, specs());
-            chosen = Xlsx("159×8", "槽钢 20a"); Ui.Click(panel, "导入文件"); Ui.Pump(() => Ui.Button(panel, "导入文件").Enabled);
+            chosen = Xlsx("<c t=\"str\"><f>B1&amp;\"×8\"</f><v>159×8</v></c>", "槽钢 20a"); Ui.Click(panel, "导入文件"); Ui.Pump(() => Ui.Button(panel, "导入文件").Enabled);
             Assert.Equal(new[] { " 159×8", "槽钢 20a" }, specs());
             chosen = many; Ui.Click(panel, "导入文件"); Ui.Pump(() => Ui.Button(panel, "导入文件").Enabled);
             Assert.Equal(new[] { " 159×8", "槽钢 20a" }, specs()); Assert.Contains("超过200条安全上限", Status(panel));
