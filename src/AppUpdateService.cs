@@ -124,8 +124,8 @@ internal sealed class AppUpdateService : IDisposable
                     var manifest = AppUpdateManifest.Parse(raw, clock());
                     // Only falling below Minimum blocks use; being older than Latest is an
                     // optional update, and being newer than Latest is still accepted.
-                    var minimum = current < manifest.Minimum;
-                    var ok = minimum ? "必须更新后使用。"
+                    var required = current < manifest.Minimum;
+                    var message = required ? "必须更新后使用。"
                         : current < manifest.Latest ? "有新版本，当前版本仍受支持。"
                         : current > manifest.Latest ? "当前版本高于服务器版本，仍受支持；未降级。"
                         : "版本验证通过，当前与服务器版本相同。";
@@ -133,11 +133,11 @@ internal sealed class AppUpdateService : IDisposable
                     // already disposed it.
                     lock (sync)
                         if (closed) return;
-                    Gate.Set(!minimum);
-                    Publish(minimum ? AppUpdateState.RequiredUpdate
+                    Gate.Set(!required);
+                    Publish(required ? AppUpdateState.RequiredUpdate
                         : current < manifest.Latest ? AppUpdateState.OptionalUpdate
                         : AppUpdateState.Current,
-                        ok + (minimum ? "版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查" : ""), manifest);
+                        message + (required ? AppVersionGate.BlockedMessage : ""), manifest);
                 }
             }
         } catch (OperationCanceledException) {

@@ -45,7 +45,7 @@ using(var response=await client.SendAsync(request,token)){
 if(!response.IsSuccessStatusCode)throw new InvalidOperationException("第二个网站 HTTP "+(int)response.StatusCode+"，已停止；不会重发更新请求。");
 string text=await response.Content.ReadAsStringAsync();
 Dictionary<string,object>obj;
-try{var serialize=new JavaScriptSerializer();serialize.MaxJsonLength=4000000;obj=Object(serialize.DeserializeObject(text));
+try{var serializer=new JavaScriptSerializer();serializer.MaxJsonLength=4000000;obj=Object(serializer.DeserializeObject(text));
 }catch(ArgumentException){throw new InvalidOperationException("网站返回非预期数据，已停止。");}
 // A 2xx status is not enough: the body's code must also read "200", otherwise the call counts as
 // refused.
@@ -56,14 +56,14 @@ var request=new Dictionary<string,object>();
 try{
 request.Add("account",account);request.Add("password",password);request.Add("grantType","password");
 var first=await ApiRequest("/dobo-auth/logFront",request,true,token);
-object[] company=Required(first,"data") as object[];
-if(company==null||company.Length==0)throw new InvalidOperationException("账号未返回可用公司，请到官网检查。");
+object[] companies=Required(first,"data") as object[];
+if(companies==null||companies.Length==0)throw new InvalidOperationException("账号未返回可用公司，请到官网检查。");
 // A single company is taken without asking; the chooser's empty or null answer is treated as the
 // user cancelling.
-string selected=company.Length==1?Id(Required(Object(company[0]),"compId")):chooseCompany(company);
+string selected=companies.Length==1?Id(Required(Object(companies[0]),"compId")):chooseCompany(companies);
 if(string.IsNullOrEmpty(selected))throw new OperationCanceledException(token);selected=Id(selected);
 // The choice is checked against the returned list, so a chooser cannot pick a company outside it.
-bool found=false;foreach(object item in company)if(Id(Required(Object(item),"compId"))==selected)found=true;
+bool found=false;foreach(object item in companies)if(Id(Required(Object(item),"compId"))==selected)found=true;
 if(!found)throw new InvalidOperationException("选择的公司不在当前账号列表中。");request["compId"]=selected;
 var response=await ApiRequest("/dobo-auth/token",request,true,token);
 var data=Object(Required(response,"data"));string returned=Id(Required(data,"compId"));

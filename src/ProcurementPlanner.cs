@@ -63,10 +63,10 @@ internal static class ProcurementPlanner
             string text = string.IsNullOrWhiteSpace(need.Label) ? Describe(queries[i]) : need.Label.Trim(); labels.Add((i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture) + ". " + text);
         }
         Dictionary<string, SupplierCoverage> suppliers = new Dictionary<string, SupplierCoverage>(StringComparer.Ordinal);
-        int supplyed = 0, explicitZero = 0, missingCompany = 0;
+        int loadedRows = 0, explicitZero = 0, missingCompany = 0;
         foreach (StockRow source in rows)
         {
-            if (++supplyed > MaximumRows) throw new ArgumentException("已加载记录超过" + MaximumRows + "条，请缩小查询范围后重新规划；未输出截断方案。", "rows");
+            if (++loadedRows > MaximumRows) throw new ArgumentException("已加载记录超过" + MaximumRows + "条，请缩小查询范围后重新规划；未输出截断方案。", "rows");
             if (source == null || source.类型 != "现") continue;
             if (IsExplicitZero(source.数量)) { explicitZero++; continue; }
             string name = NormalizeCompany(source.商家); if (name.Length == 0) { missingCompany++; continue; }
@@ -93,7 +93,7 @@ internal static class ProcurementPlanner
                 supplier.缺少规格 = string.Join("；",Enumerable.Range(0,queries.Count).Where(i=>!supplier.Covered.Contains(i)).Select(i=>labels[i]).ToArray()); if (supplier.缺少规格.Length == 0) supplier.缺少规格 = "无";
                 supplier.联系电话 = ContactNumbers.ForRows(supplier.Rows);
             }
-            result.Summary = "已加载记录" + supplyed + "条，可用商家" + result.Suppliers.Count + "家，规格需求项覆盖" + union.Count + "/" + queries.Count +
+            result.Summary = "已加载记录" + loadedRows + "条，可用商家" + result.Suppliers.Count + "家，规格需求项覆盖" + union.Count + "/" + queries.Count +
                 "。" + ScopeNote;
             return result;
         }
@@ -119,7 +119,7 @@ internal static class ProcurementPlanner
             foreach(List<int> chosen in candidates.OrderBy(c=>c.Count).ThenBy(c=>string.Join("、", c.Select(i=>result.Suppliers[i].商家).ToArray()),StringComparer.Ordinal).Take(MaximumPlans))result.Plans.Add(MakePlan(chosen,result.Suppliers,masks,labels,all,true));
         }
         for (int index=0;index<result.Plans.Count;index++)result.Plans[index].方案="方案"+(index+1)+" · "+result.Plans[index].方案;
-        result.Summary = "已加载记录" + supplyed + "条，可用商家" + result.Suppliers.Count + "家，规格需求项覆盖" + CountBits(available) + "/" + queries.Count + "；未覆盖规格：" + Labels(labels,all & ~available) + "。排除显式零库存" + explicitZero + "条、缺公司名" + missingCompany + "条。" +
+        result.Summary = "已加载记录" + loadedRows + "条，可用商家" + result.Suppliers.Count + "家，规格需求项覆盖" + CountBits(available) + "/" + queries.Count + "；未覆盖规格：" + Labels(labels,all & ~available) + "。排除显式零库存" + explicitZero + "条、缺公司名" + missingCompany + "条。" +
                         ScopeNote + (masks.Any(mask=>mask==all)?"优先列出一家全覆盖方案（最多5个）。":"多起点贪心启发式组合，最多5个方案，不保证最少商家，不声称全局最优。");
         return result;
     }

@@ -200,8 +200,8 @@ internal static class SteelSpecImporter {
                 using (FileStream helperStream = new FileStream(helper, FileMode.CreateNew, FileAccess.Write, FileShare.None)) helperStream.Write(bytes, 0, bytes.Length);
                 // The bytes on disk are re-read and compared with the resource before PowerShell
                 // runs them.
-                using (var sha = System.Security.Cryptography.SHA256.Create()) using (FileStream hs = File.OpenRead(helper))
-                if (!sha.ComputeHash(bytes).SequenceEqual(sha.ComputeHash(hs))) throw new InvalidOperationException("本地OCR组件完整性校验失败。");
+                using (var sha = System.Security.Cryptography.SHA256.Create()) using (FileStream written = File.OpenRead(helper))
+                if (!sha.ComputeHash(bytes).SequenceEqual(sha.ComputeHash(written))) throw new InvalidOperationException("本地OCR组件完整性校验失败。");
                 }
                 return RunImageHelper(path, helper, token);
             } finally {

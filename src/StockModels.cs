@@ -8,13 +8,13 @@ internal static class MysspStockSearch {
         if (!q.Supports("myssp")) throw new InvalidOperationException("我的钢管尚未适配此品名类别，不猜测参数。");
         // 方管 and 圆钢 use width/height or diameter fields and send spec and size empty; other
         // categories send diameter and thickness.
-        var plate = q.Category == "方管";
+        var square = q.Category == "方管";
         var round = q.Category == "圆钢";
         return new {
-            designType = plate ? 3 : (round ? 4 : 1), steelType = plate ? 2 : (round ? 3 : 1), name = q.Product,
-            origin = q.Origin, supplier = q.Company, city = "", specifications = plate || round ? "" : q.Diameter,
-            size = plate || round ? "" : q.Thickness, steelGrade = q.Material, width = plate ? q.Width : "",
-            @long = plate ? q.Height : "", diameter = round ? q.Diameter : "", current = page,
+            designType = square ? 3 : (round ? 4 : 1), steelType = square ? 2 : (round ? 3 : 1), name = q.Product,
+            origin = q.Origin, supplier = q.Company, city = "", specifications = square || round ? "" : q.Diameter,
+            size = square || round ? "" : q.Thickness, steelGrade = q.Material, width = square ? q.Width : "",
+            @long = square ? q.Height : "", diameter = round ? q.Diameter : "", current = page,
             customerSize = 50, isYearVip = 0
         };
     }

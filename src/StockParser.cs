@@ -54,21 +54,21 @@ static class StockParser
                 RegexOptions.IgnoreCase | RegexOptions.Singleline);
             // Cells are read by position 0–9, so exactly ten are required. Column 8 is not read.
             if (td.Count != 10) throw new InvalidOperationException("官网结果列结构变化，已停止，未将未知列当作货源。");
-            var rowm = Regex.Match(m.Value, @"\bdata-json\s*=\s*'(?<json>[^']*)'",
+            var dataJson = Regex.Match(m.Value, @"\bdata-json\s*=\s*'(?<json>[^']*)'",
                 RegexOptions.IgnoreCase);
-            if (!rowm.Success) throw new InvalidOperationException("商家资料结构变化。");
+            if (!dataJson.Success) throw new InvalidOperationException("商家资料结构变化。");
             // Supplier name, phone and mobile come from the data-json keys i, l and h.
-            var c = ParseCompanyData(WebUtility.HtmlDecode(rowm.Groups["json"].Value));
-            var homem = Regex.Match(td[7].Value, @"\bhref\s*=\s*['""](?<url>[^'""]+)['""]",
+            var company = ParseCompanyData(WebUtility.HtmlDecode(dataJson.Groups["json"].Value));
+            var homeLink = Regex.Match(td[7].Value, @"\bhref\s*=\s*['""](?<url>[^'""]+)['""]",
                 RegexOptions.IgnoreCase);
-            var home = Site.SafeUrl(homem.Groups["url"].Value);
+            var home = Site.SafeUrl(homeLink.Groups["url"].Value);
             if (!home.AbsolutePath.StartsWith("/Company/Resources/", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("商家链接不是预期的官网货源页。");
             rows.Add(new StockRow { 来源="聊城钢管现货网", 类型=Text(td[0].Groups["body"].Value),
                 品种=Text(td[1].Groups["body"].Value), 产地=Text(td[2].Groups["body"].Value),
                 规格=Text(td[3].Groups["body"].Value), 材质=Text(td[4].Groups["body"].Value),
                 数量=Text(td[5].Groups["body"].Value), 价格=Text(td[6].Groups["body"].Value),
-                商家=Value(c, "i"), 电话=Value(c, "l"), 手机=Value(c, "h"),
+                商家=Value(company, "i"), 电话=Value(company, "l"), 手机=Value(company, "h"),
                 更新时间=Text(td[9].Groups["body"].Value), 商家网页=home.AbsoluteUri });
         }
         // An empty list is returned only for a page that states "页次 n/0 页". Every other empty page
@@ -163,15 +163,15 @@ static class StockParser
                     throw new InvalidOperationException("发现未适配的下一页入口，查询不完整。");
                 continue;
             }
-            var hm = Regex.Match(attrs, @"\bhref\s*=\s*['""](?<url>[^'""]*)['""]",
+            var hrefMatch = Regex.Match(attrs, @"\bhref\s*=\s*['""](?<url>[^'""]*)['""]",
                 RegexOptions.IgnoreCase);
-            var raw = WebUtility.HtmlDecode(hm.Groups["url"].Value).Trim();
+            var raw = WebUtility.HtmlDecode(hrefMatch.Groups["url"].Value).Trim();
             bool inactiveJavascript = Regex.IsMatch(raw,
                 @"^javascript:\s*(?:void\s*\(\s*0\s*\)|;)\s*;?$", RegexOptions.IgnoreCase);
             // javascript:void(0) without onclick is inert. With onclick it falls through to the
             // javascript: check and throws.
             if (inactiveJavascript && !Regex.IsMatch(attrs, @"\bonclick\s*=", RegexOptions.IgnoreCase)) continue;
-            if (!hm.Success || raw.Length == 0 || raw.StartsWith("#") ||
+            if (!hrefMatch.Success || raw.Length == 0 || raw.StartsWith("#") ||
                 raw.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("发现无法识别的下一页入口，查询不完整。");
             var url = Site.SafeUrl(new Uri(current, raw).AbsoluteUri);

@@ -289,7 +289,7 @@ List<ProcurementNeed>active=new List<ProcurementNeed>();
   if(inquiries==null||closing)return;
   IEnumerable<StockRow>all=loaded;if(procurement!=null)all=all.Concat(procurement.Suppliers.SelectMany(x=>x.Rows)).Concat(procurement.Plans.SelectMany(x=>x.Rows));
   foreach(StockRow row in all.Distinct()){InquiryRecord value=inquiries.Get(row.商家);row.标记=value!=null&&value.Quoted?"已询过价":"";row.备注=value==null?"":value.Note;}
-  if(procurement!=null)foreach(SupplierCoverage row in procurement.Suppliers){InquiryRecord value=inquiries.Get(row.商家);row.标记=value!=null&&value.Quoted?"已询过价":"";row.备注=value==null?"":value.Note;}
+  if(procurement!=null)foreach(SupplierCoverage supplier in procurement.Suppliers){InquiryRecord value=inquiries.Get(supplier.商家);supplier.标记=value!=null&&value.Quoted?"已询过价":"";supplier.备注=value==null?"":value.Note;}
   // Cells read bound objects lazily, so the CurrencyManager refresh is needed for the changed
   // 标记/备注 values to show.
   foreach(DataGridView view in new[]{suppliers,plans,grid}){if(view.DataSource!=null&&view.BindingContext[view.DataSource]is CurrencyManager manager)manager.Refresh();view.Refresh();}
@@ -308,7 +308,7 @@ summary.Text="正在更新已加载结果……";RefreshPlatformFilters(false);g
     if(active.Count>0){procurement=ProcurementPlanner.Build(active.Select(n=>new ProcurementNeed{Query=n.Query,Label=string.Join(" ",new[]{(n.Query.Category=="方管"?"方管 ":"")+n.Query.FullSpec,n.Query.Product,n.Query.Material,string.IsNullOrWhiteSpace(n.Query.Origin)?"":"产地："+n.Query.Origin,string.IsNullOrWhiteSpace(n.Query.Company)?"":"公司："+n.Query.Company}.Where(x=>!string.IsNullOrWhiteSpace(x)).ToArray())}).ToList(),loaded.Where(VisibleStock));}
     // The pending prefix is written onto the freshly built procurement rows, so it is added once
     // per rebuild and never stacked.
-    BindSupplierFold();string replacement=AllComplete?"无货规格":"待确认规格（尚未查完）";if(plans.Columns.Contains("未覆盖规格"))plans.Columns["未覆盖规格"].HeaderText=replacement;if(suppliers.Columns.Contains("缺少规格"))suppliers.Columns["缺少规格"].HeaderText=replacement;if(procurement!=null&&!AllComplete)foreach(SupplierCoverage row in procurement.Suppliers)row.缺少规格="待确认（尚未查完）："+row.缺少规格;
+    BindSupplierFold();string replacement=AllComplete?"无货规格":"待确认规格（尚未查完）";if(plans.Columns.Contains("未覆盖规格"))plans.Columns["未覆盖规格"].HeaderText=replacement;if(suppliers.Columns.Contains("缺少规格"))suppliers.Columns["缺少规格"].HeaderText=replacement;if(procurement!=null&&!AllComplete)foreach(SupplierCoverage supplier in procurement.Suppliers)supplier.缺少规格="待确认（尚未查完）："+supplier.缺少规格;
     summary.Text=procurement==null?"尚未查询采购清单。":"找到 "+procurement.Suppliers.Count+" 家商家 · 仅已加载范围"+(!AllComplete?" · 尚未查完，缺项待确认":" · 无货仅指本次返回范围未匹配")+"。采集快照不保证当前库存；点击公司在同列表展开具体货源，逐条加入对比。";
    }catch(Exception ex){procurement=null;suppliers.DataSource=null;suppliers.Rows.Clear();expandedSuppliers.Clear();summary.Text="规划失败，商家覆盖和方案已清空；可查看已加载货源明细。";AddWarning("规划失败："+ex.Message);status.Text="规划失败："+ex.Message+"；旧方案已清空，不代表无货。";}
   }finally{binding=false;}
@@ -378,8 +378,8 @@ summary.Text="正在更新已加载结果……";RefreshPlatformFilters(false);g
    string product=row.Product.Text.Trim(),material=row.Material.Text.Trim(),origin=row.Origin.Text.Trim(),company=row.Company.Text.Trim();
    // Spec values map by category: round tube gives diameter and thickness, round bar gives only
    // diameter, square tube gives height and width. Every other field is left empty.
-   bool tube=spec.Category=="方管";
-   StockQuery query=new StockQuery{Category=spec.Category,Product=product,RawSpec=row.Spec.Text,NormalizedSpec=spec.Normalized,Diameter=spec.Category=="圆管"||spec.Category=="圆钢"?spec.Values[0]:"",Height=tube?spec.Values[0]:"",Width=tube&&spec.Values.Length>1?spec.Values[1]:"",Thickness=spec.Category=="圆管"&&spec.Values.Length>1?spec.Values[1]:"",Material=material,Origin=origin,Company=company,SpotOnly=true};
+   bool square=spec.Category=="方管";
+   StockQuery query=new StockQuery{Category=spec.Category,Product=product,RawSpec=row.Spec.Text,NormalizedSpec=spec.Normalized,Diameter=spec.Category=="圆管"||spec.Category=="圆钢"?spec.Values[0]:"",Height=square?spec.Values[0]:"",Width=square&&spec.Values.Length>1?spec.Values[1]:"",Thickness=spec.Category=="圆管"&&spec.Values.Length>1?spec.Values[1]:"",Material=material,Origin=origin,Company=company,SpotOnly=true};
    try{query.Validate(1);}catch(Exception ex){throw new InvalidOperationException("第"+(index+1)+"项："+ex.Message);}
    // Each part is prefixed with its length so different splits cannot collide. For example,
    // "ab","c" becomes "2:ab|1:c" and "a","bc" becomes "1:a|2:bc". The comparison ignores case.
@@ -589,7 +589,7 @@ var owned=cursors.Where(x=>x.Session==session).ToArray();int rows=loaded.Count(x
     }
    }
    // With no selected item, the previously selected batch header is reselected.
-   if(selected==null){plans.ClearSelection();plans.CurrentCell=null;foreach(DataGridViewRow batch in plans.Rows)if(batch.Tag is InquiryBatch&&((InquiryBatch)batch.Tag).Id==currentBatch&&!(batch.Cells[1] is DataGridViewButtonCell)){plans.CurrentCell=batch.Cells[0];batch.Selected=true;break;}}
+   if(selected==null){plans.ClearSelection();plans.CurrentCell=null;foreach(DataGridViewRow header in plans.Rows)if(header.Tag is InquiryBatch&&((InquiryBatch)header.Tag).Id==currentBatch&&!(header.Cells[1] is DataGridViewButtonCell)){plans.CurrentCell=header.Cells[0];header.Selected=true;break;}}
    // The top row is clamped because the list may have shrunk.
    if(top>=0&&plans.Rows.Count>0)plans.FirstDisplayedScrollingRowIndex=Math.Min(top,plans.Rows.Count-1);plans.HorizontalScrollingOffset=horizontal;
    planCount.Text="货源 "+items.Count+"/50 · 批次 "+batches.Count+"/50";UpdateTargetLabel();
@@ -603,7 +603,7 @@ var owned=cursors.Where(x=>x.Session==session).ToArray();int rows=loaded.Count(x
  void PlanClick(object sender,DataGridViewCellEventArgs e){if(!ValidPlanEvent(e)||e.ColumnIndex!=0)return;InquiryBatch batch=plans.Rows[e.RowIndex].Tag as InquiryBatch;if(batch==null||plans.Rows[e.RowIndex].Cells[1] is DataGridViewButtonCell)return;if(!expandedBatches.Remove(batch.Id))expandedBatches.Add(batch.Id);BindPlan(null);}
  void PlanKey(object sender,KeyEventArgs e){if(e.KeyCode!=Keys.Return&&e.KeyCode!=Keys.Space)return;DataGridViewRow row=plans.CurrentRow;if(row==null||!(row.Tag is InquiryBatch)||row.Cells[1] is DataGridViewButtonCell)return;
   // Rows are recreated by the rebind, so the header is found again by id to keep focus on it.
-  string id=((InquiryBatch)row.Tag).Id;PlanClick(sender,new DataGridViewCellEventArgs(0,row.Index));foreach(DataGridViewRow batch in plans.Rows)if(batch.Tag is InquiryBatch&&((InquiryBatch)batch.Tag).Id==id&&!(batch.Cells[1] is DataGridViewButtonCell)){plans.CurrentCell=batch.Cells[0];break;}e.Handled=true;e.SuppressKeyPress=true;}
+  string id=((InquiryBatch)row.Tag).Id;PlanClick(sender,new DataGridViewCellEventArgs(0,row.Index));foreach(DataGridViewRow header in plans.Rows)if(header.Tag is InquiryBatch&&((InquiryBatch)header.Tag).Id==id&&!(header.Cells[1] is DataGridViewButtonCell)){plans.CurrentCell=header.Cells[0];break;}e.Handled=true;e.SuppressKeyPress=true;}
  void PlanContentClick(object sender,DataGridViewCellEventArgs e){
   if(!ValidPlanEvent(e)||e.ColumnIndex!=1||inquiryPlan==null)return;DataGridViewRow row=plans.Rows[e.RowIndex];if(!(row.Cells[1] is DataGridViewButtonCell))return;
   DeleteBatchAction deleteAction=row.Tag as DeleteBatchAction;if(deleteAction!=null){DeletePlanBatch(deleteAction.Batch);return;}
