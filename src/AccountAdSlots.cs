@@ -25,9 +25,8 @@ internal sealed class AccountAdSlots : UserControl
         for (int i = 0; i < 4; i++) { grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25f)); }
         // Row percentages 25/50/25 give the middle row of slots half the grid height, with the two
         // marquee rows sharing the rest.
-        foreach (float h in new[] { 25f, 50f, 25f })
+        foreach (float height in new[] { 25f, 50f, 25f })
         {
-            float height = h;
             grid.RowStyles.Add(new RowStyle(SizeType.Percent, height));
         }
         // The marquee spans all four columns; span is set after adding, through the cell position,

@@ -59,7 +59,7 @@ internal static class ProcurementPlanner
         for (int i = 0; i < needs.Count; i++)
         {
             ProcurementNeed need = needs[i]; if (need == null || need.Query == null) throw new ArgumentException("每项采购需求都必须包含查询条件。", "needs");
-            StockQuery original = need.Query, query = Clone(original); query.SpotOnly = true; queries.Add(query);
+            StockQuery query = Clone(need.Query); query.SpotOnly = true; queries.Add(query);
             string text = string.IsNullOrWhiteSpace(need.Label) ? Describe(queries[i]) : need.Label.Trim(); labels.Add((i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture) + ". " + text);
         }
         Dictionary<string, SupplierCoverage> suppliers = new Dictionary<string, SupplierCoverage>(StringComparer.Ordinal);

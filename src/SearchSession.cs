@@ -318,7 +318,7 @@ private async Task RefreshCore(CancellationToken token) {
     Notify(); Report("开始一次刷新并核对结果。不会自动重发刷新请求。");
     await task.ConfigureAwait(false);
     Report("本次刷新已通过既有客户端的结果核对（仅其支持的列表范围）。");
-    return (double)0;
+    return 0;
    }, token).ConfigureAwait(false);
   } catch (RefreshHoursException) {
    Report("已到更新时段边界，本次变更请求未发送；等待下次允许时段，保留登录。");

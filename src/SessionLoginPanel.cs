@@ -330,7 +330,7 @@ internal sealed class SessionLoginPanel : UserControl
             // its own cookie jar, so no cookies carry over from an earlier session.
             IRefreshClient client = session.Key == "myssp"
                 ? (IRefreshClient)new MysspClient(ChooseCompany, session.GuardTransport(new RefreshHoursHandler(new HttpClientHandler { AllowAutoRedirect = false })))
-                : (IRefreshClient)new SiteClient(session.GuardTransport(new RefreshHoursHandler(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new System.Net.CookieContainer(), UseCookies = true })));
+                : new SiteClient(session.GuardTransport(new RefreshHoursHandler(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new System.Net.CookieContainer(), UseCookies = true })));
             AddLog("正在登录网站，不会立即更新。");
             await session.LoginAsync(client, accountText, passwordText, closingToken.Token);
             // Credentials are saved only after a confirmed login and not while the panel is

@@ -60,8 +60,7 @@ internal static class SteelSpecImporter {
                 // example, "100*50*5" gives 3 parts.
                 int parts = Regex.Split(spec, @"\s*[*xX×]\s*").Length;
                 if (parts < 2 || parts > 4) continue;
-                if (SteelSectionSpec.Parse(spec, "方管", "").Error == null) { }
-                else continue;
+                if (SteelSectionSpec.Parse(spec, "方管", "").Error != null) continue;
             } else if (parsed.Error != null) continue;
             // Specs longer than 80 characters are dropped silently rather than failing the batch.
             if (spec.Length > 80) continue;

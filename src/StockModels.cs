@@ -58,7 +58,7 @@ internal static class MysspStockSearch {
         long offset = (long)(page - 1) * size;
         // Every page but the last must be full and the last holds the remainder; with total 120
         // and size 50, page 3 must hold exactly 20 rows, and page 4 (offset 150) is refused.
-        if (page < 1 || offset > total || rows.Count != Math.Min((long)size, total - offset))
+        if (page < 1 || offset > total || rows.Count != Math.Min(size, total - offset))
             throw new InvalidOperationException("第二站返回数量与总数或分页大小不一致，可能截断，查询不完整。");
         // With total 120 and size 50, pages 1 and 2 report a next page and page 3 does not.
         return new StockPage { Rows = rows, HasNext = (long)page * size < total, Total = total, Size = size };
