@@ -14,7 +14,7 @@ internal sealed class AccountAdSlots : UserControl
         Panel share = new Panel { Name = "AccountShareNotice", Dock = DockStyle.Top, Height = 46 };
         SteelButton shareButton = new SteelButton { Name = "OpenSoftwareShare", Text = "软件分享", AccessibleName = "软件分享", Dock = DockStyle.Right, Width = 112, Font = new Font("Microsoft YaHei UI", 9.5f), Margin = Padding.Empty };
         Panel campaignText = new Panel { Dock = DockStyle.Fill };
-        Label campaign = new Label { Name = "AccountShareCampaign", Text = "推荐用户下载使用，获得免费广告位，数量有限先到先得。", Dock = DockStyle.Top, Height = 24, ForeColor = SteelTheme.Accent, Font = new Font("Microsoft YaHei UI", 10f, FontStyle.Bold) };
+        Label campaign = new Label { Name = "AccountShareCampaign", Text = SoftwareShareModel.CampaignText, Dock = DockStyle.Top, Height = 24, ForeColor = SteelTheme.Accent, Font = new Font("Microsoft YaHei UI", 10f, FontStyle.Bold) };
         Label boundary = new Label { Text = "真实推荐下载：未接入 / 待核验；规则待配置，不自动发放权益。", Dock = DockStyle.Top, Height = 22, ForeColor = SteelTheme.Muted };
         campaignText.Controls.Add(boundary); campaignText.Controls.Add(campaign);
         share.Controls.Add(campaignText); share.Controls.Add(shareButton);

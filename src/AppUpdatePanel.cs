@@ -37,8 +37,7 @@ internal sealed class AppUpdatePanel : UserControl
             catch { status.Text = "无法打开下载页，请复制链接后自行打开。"; }
         };
         copy.Click += (_, unused) => {
-            // This must stay equal to AppUpdateService.DownloadUrl, which the open button uses.
-            try { Clipboard.SetText("https://download.updates.example/latest"); }
+            try { Clipboard.SetText(AppUpdateService.DownloadUrl); }
             catch { status.Text = "复制失败，请重试。"; }
         };
         Controls.Add(notes); Controls.Add(status); Controls.Add(actions);

@@ -68,12 +68,11 @@ var product=SteelSectionSpec.ProductAlias(q.Product);
 // The full-width multiplication sign is sent as an ASCII asterisk, e.g. "50×50×3" becomes
 // "50*50*3".
 var spec=q.FullSpec.Replace('×','*');
-const string symmetric="方矩管|镀锌方矩管|镀锌带方矩管|无缝方矩管|不锈钢方矩管|椭圆管|镀锌带椭圆管|锥形管|D型管";
        string kind;
        // product_type is 3 for the listed square, rectangular, oval and shaped tubes, 2 for the
        // listed round pipes, and 1 for everything else; matching is exact on the alias name.
-       if(symmetric.Split('|').Contains(product))kind="3";
-       else if("直缝焊管|镀锌钢管|螺旋钢管|镀锌带圆管|无缝钢管|镀锌无缝管|合金管|锅炉管|不锈钢圆管|镀锌螺旋管|钢塑管|涂塑钢管|热浸塑钢管|热扩无缝钢管|热扩钢管|高压锅炉管|滤水管|包塑管|穿线管|吹氧管|声测管|注浆管|架子管|精密光亮管|管线管|石油套管|防腐钢管|球墨铸铁管|精密管|保温钢管|3PE防腐钢管|燃气管|不锈钢无缝管".Split('|').Contains(product))kind="2";
+       if(SteelSectionSpec.SquareProducts.Split('|').Contains(product))kind="3";
+       else if(SteelSectionSpec.RoundProducts.Split('|').Contains(product))kind="2";
        else kind="1";
        var f=new{product_id=product,inventory_factory_show_name=q.Company,inventory_spec=spec,inventory_producing_area=q.Origin,arrive_type="0",sale_type="0",sale_check="100",inventory_material=q.Material,inventory_wall_thickness_min=0,inventory_wall_thickness_max=0,inventory_piece_min=0,inventory_piece_max=0,inventory_tolerance_min=0,inventory_tolerance_max=0,product_type=kind,sorting="",is_stock_purchasing="2"};
 return new Dictionary<string,string>{{"type","inventory_list"},{"json",new JavaScriptSerializer().Serialize(f)},{"pageNo",page.ToString(CultureInfo.InvariantCulture)},{"token",""}};}

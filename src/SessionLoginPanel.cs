@@ -299,7 +299,7 @@ internal sealed class SessionLoginPanel : UserControl
     {
         if (busy || closing) return;
         // Present actual login readiness rather than failing late in the transport.
-        if (!session.VersionAllowed) { SetFeedback("版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查"); UpdateState(); return; }
+        if (!session.VersionAllowed) { SetFeedback(AppVersionGate.BlockedMessage); UpdateState(); return; }
         if (string.IsNullOrWhiteSpace(account.Text) || password.Text.Length == 0)
         {
             SetFeedback("登录失败，请输入账号和密码。");

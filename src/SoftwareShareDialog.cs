@@ -29,7 +29,7 @@ internal sealed class SoftwareShareDialog : Form
         // Twelve fixed row heights for rows 0 to 11, then one percent row that soaks up the
         // leftover height, which makes RowCount 13.
         body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f)); foreach (int h in new[] { 34, 52, 40, 46, 42, 32, 32, 32, 32, 46, 56, 40 }) { body.RowStyles.Add(new RowStyle(SizeType.Absolute, h)); } body.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-        body.Controls.Add(new Label { Name = "ShareSlogan", Text = "有工具，快人一步!", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = new Font(Font, FontStyle.Bold) }, 0, 0);
+        body.Controls.Add(new Label { Name = "ShareSlogan", Text = SoftwareShareModel.ShareText, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = new Font(Font, FontStyle.Bold) }, 0, 0);
         body.Controls.Add(new TextBox { Name = "ShareLinkState", Text = model.LinkDisplay, Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = true, ScrollBars = ScrollBars.None, BorderStyle = BorderStyle.None, AccessibleName = "固定下载入口（可全选复制）" }, 0, 1);
         FlowLayoutPanel links = Buttons(); SteelButton copyLink = new SteelButton { Name = "CopyShareLink", Text = "复制分享链接", Width = 160, Height = 38, Margin = Padding.Empty, Tag = "primary" }; SteelButton copyText = new SteelButton { Name = "CopyShareText", Text = "复制文案", Width = 130, Height = 38, Margin = new Padding(8, 0, 0, 0) }; links.Controls.Add(copyLink); links.Controls.Add(copyText); body.Controls.Add(links, 0, 2);
         status = new Label { Name = "ShareCopyStatus", Text = "固定下载入口；推荐统计及权益未接入。", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
@@ -37,9 +37,9 @@ internal sealed class SoftwareShareDialog : Form
         // surfaces through whatever text it returns rather than through an exception here.
         copyLink.Click += delegate { status.Text = model.CopyLink(writeClipboard); }; copyText.Click += delegate { status.Text = model.CopyText(writeClipboard); }; body.Controls.Add(status, 0, 3);
         body.Controls.Add(new Label { Name = "RealReferralCount", Text = model.RealDownloads, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 4);
-        body.Controls.Add(new Label { Name = "DemoIsolationNotice", Text = "演示数据，不计入真实推荐或权益", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = SteelTheme.Accent, Font = new Font(Font, FontStyle.Bold) }, 0, 5);
+        body.Controls.Add(new Label { Name = "DemoIsolationNotice", Text = SoftwareShareModel.DemoNotice, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = SteelTheme.Accent, Font = new Font(Font, FontStyle.Bold) }, 0, 5);
         demo = new Label { Name = "DemoDownloadCount", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }; body.Controls.Add(demo, 0, 6);
-        campaign = new Label { Name = "ShareCampaignText", Text = "推荐用户下载使用，获得免费广告位，数量有限先到先得。", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }; body.Controls.Add(campaign, 0, 7);
+        campaign = new Label { Name = "ShareCampaignText", Text = SoftwareShareModel.CampaignText, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }; body.Controls.Add(campaign, 0, 7);
         progressText = new Label { Name = "DemoThresholdStatus", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }; body.Controls.Add(progressText, 0, 8);
         FlowLayoutPanel tools = Buttons(); SteelButton simulate = new SteelButton { Name = "SimulateShareDownload", Text = "模拟 +1", Width = 130, Height = 38, Margin = Padding.Empty }; SteelButton reset = new SteelButton { Name = "ResetShareDemo", Text = "重置演示", Width = 130, Height = 38, Margin = new Padding(8, 0, 0, 0) }; tools.Controls.Add(simulate); tools.Controls.Add(reset); body.Controls.Add(tools, 0, 9);
         simulate.Click += delegate { model.SimulateDownload(); RefreshDemo(); }; reset.Click += delegate { model.ResetDemo(); RefreshDemo(); };

@@ -20,7 +20,7 @@ sealed class StockSearchPanel:UserControl{
  SteelWeightCalculator weightCalculator;
  bool weightOpen;
  ProcurementResult procurement;
- static TableLayoutPanel NeedColumns(){TableLayoutPanel p=new TableLayoutPanel{Anchor=AnchorStyles.Top|AnchorStyles.Left,Width=828,ColumnCount=8,RowCount=1,Height=24,Margin=Padding.Empty};SectionNeedRow.AddInputColumns(p);return p;}
+ static TableLayoutPanel NeedColumns(){TableLayoutPanel p=new TableLayoutPanel{Anchor=AnchorStyles.Top|AnchorStyles.Left,Width=SectionNeedRow.InputWidth,ColumnCount=8,RowCount=1,Height=24,Margin=Padding.Empty};SectionNeedRow.AddInputColumns(p);return p;}
  /// <summary>
  /// Keeps the input rows at least 828 px wide and stretches them to the host width. The
  /// fittingInput flag stops re-entry, because resizing needCards can raise SizeChanged on the
@@ -31,8 +31,8 @@ sealed class StockSearchPanel:UserControl{
   fittingInput=true;
   try{
    // Before the cards are parented there is no host width, so the 828 px design width is used.
-   int available=needCards.Parent==null?828:needCards.Parent.ClientSize.Width;
-   int target=Math.Max(828,available);
+   int available=needCards.Parent==null?SectionNeedRow.InputWidth:needCards.Parent.ClientSize.Width;
+   int target=Math.Max(SectionNeedRow.InputWidth,available);
    if(target!=inputWidth){
     inputWidth=target;
     needCards.MinimumSize=needCards.MaximumSize=new Size(target,0);
@@ -52,8 +52,8 @@ sealed class StockSearchPanel:UserControl{
  readonly TabControl pages=new TabControl{Dock=DockStyle.Fill};
  readonly TabPage needHost=new TabPage("填写规格"){AutoScroll=true,Padding=new Padding(8)};
  readonly TabPage resultPage=new TabPage("查询结果");
- readonly TableLayoutPanel needCards=new TableLayoutPanel{Anchor=AnchorStyles.Top|AnchorStyles.Left,Width=828,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,ColumnCount=1,Margin=new Padding(0)};
- readonly TableLayoutPanel inputHeadings=NeedColumns();int inputWidth=828;
+ readonly TableLayoutPanel needCards=new TableLayoutPanel{Anchor=AnchorStyles.Top|AnchorStyles.Left,Width=SectionNeedRow.InputWidth,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,ColumnCount=1,Margin=new Padding(0)};
+ readonly TableLayoutPanel inputHeadings=NeedColumns();int inputWidth=SectionNeedRow.InputWidth;
  sealed class NeedRow:SectionNeedRow{public NeedRow(){}}
  readonly List<NeedRow>needs=new List<NeedRow>();
  readonly Label countLabel=new Label{AutoSize=true,Anchor=AnchorStyles.Left,ForeColor=SteelTheme.Muted};
@@ -341,7 +341,7 @@ summary.Text="正在更新已加载结果……";RefreshPlatformFilters(false);g
  /// </summary>
  void UpdateButtons(){if(closing||IsDisposed)return;search.Enabled=!busy&&!importing&&sessions.All(x=>x.VersionAllowed)&&Eligible(sessions).Length>0;next.Enabled=!busy&&!importing&&sessions.All(x=>x.VersionAllowed)&&resumable&&cursors.Any(x=>Valid(x)&&x.More&&x.Error==null&&x.StoppedBySource==null);stop.Visible=busy;stop.Enabled=busy&&round!=null&&!round.IsCancellationRequested;needCards.Enabled=add.Enabled=reduce.Enabled=clear.Enabled=importImage.Enabled=importFile.Enabled=!busy&&!importing;}
  internal void CancelForVersionGate(){try{if(round!=null)round.Cancel();}catch(ObjectDisposedException){}}
- internal void RefreshVersionState(){UpdateButtons();if(sessions.Any(x=>!x.VersionAllowed))sources.Text=status.Text="版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查";else if(sources.Text==AppVersionGate.BlockedMessage){status.Text="填写规格即可查询大邱庄公开货源；另两站需先登录账号。";LoginChanged();}}
+ internal void RefreshVersionState(){UpdateButtons();if(sessions.Any(x=>!x.VersionAllowed))sources.Text=status.Text=AppVersionGate.BlockedMessage;else if(sources.Text==AppVersionGate.BlockedMessage){status.Text="填写规格即可查询大邱庄公开货源；另两站需先登录账号。";LoginChanged();}}
  /// <summary>
  /// Re-posts itself to the UI thread. If the handle is being destroyed, BeginInvoke throws
  /// InvalidOperationException and the change is dropped.
@@ -353,7 +353,7 @@ summary.Text="正在更新已加载结果……";RefreshPlatformFilters(false);g
  /// The 200-row cap matches ReadNeeds and the import limit. The row only scrolls into view and
  /// takes focus when the form is actually shown.
  /// </summary>
- void AddNeed(){if(busy||importing||closing)return;if(needs.Count>=200){status.Text="最多200项规格；超限整批不导入。";sources.Text=status.Text;return;}NeedRow card=new NeedRow();card.Delete.Click+=delegate{RemoveNeed(card);};needs.Add(card);needCards.RowCount=needs.Count;needCards.RowStyles.Add(new RowStyle(SizeType.Absolute,card.LayoutHeight));needCards.Controls.Add(card,0,needs.Count-1);RenumberNeeds();card.RowHeightChanged+=delegate{int index=needs.IndexOf(card);if(index>=0){needCards.RowStyles[index].Height=card.LayoutHeight;needCards.PerformLayout();}};card.ApplyWidth(inputWidth);needCards.PerformLayout();Form parent=FindForm();if(IsHandleCreated&&Visible&&parent!=null&&parent.Visible){needHost.ScrollControlIntoView(card);card.Spec.Focus();}}
+ void AddNeed(){if(busy||importing||closing)return;if(needs.Count>=ProcurementPlanner.MaximumNeeds){status.Text="最多200项规格；超限整批不导入。";sources.Text=status.Text;return;}NeedRow card=new NeedRow();card.Delete.Click+=delegate{RemoveNeed(card);};needs.Add(card);needCards.RowCount=needs.Count;needCards.RowStyles.Add(new RowStyle(SizeType.Absolute,card.LayoutHeight));needCards.Controls.Add(card,0,needs.Count-1);RenumberNeeds();card.RowHeightChanged+=delegate{int index=needs.IndexOf(card);if(index>=0){needCards.RowStyles[index].Height=card.LayoutHeight;needCards.PerformLayout();}};card.ApplyWidth(inputWidth);needCards.PerformLayout();Form parent=FindForm();if(IsHandleCreated&&Visible&&parent!=null&&parent.Visible){needHost.ScrollControlIntoView(card);card.Spec.Focus();}}
  /// <summary>
  /// TableLayoutPanel does not shift row styles when a control is removed, so styles and row indices
  /// are rebuilt. Removing the last row adds a blank one, so there is always at least one.
@@ -367,7 +367,7 @@ summary.Text="正在更新已加载结果……";RefreshPlatformFilters(false);g
  /// Validates the whole list and throws on the first problem, so nothing is sent when any row is
  /// bad. firstInputError marks the row to focus. Empty rows are skipped.
  /// </summary>
- List<ProcurementNeed>ReadNeeds(){firstInputError=null;List<ProcurementNeed>result=new List<ProcurementNeed>();HashSet<string>duplicates=new HashSet<string>(StringComparer.OrdinalIgnoreCase);if(needs.Count<1||needs.Count>200)throw new InvalidOperationException("采购清单须保留1—200项。");
+ List<ProcurementNeed>ReadNeeds(){firstInputError=null;List<ProcurementNeed>result=new List<ProcurementNeed>();HashSet<string>duplicates=new HashSet<string>(StringComparer.OrdinalIgnoreCase);if(needs.Count<1||needs.Count>ProcurementPlanner.MaximumNeeds)throw new InvalidOperationException("采购清单须保留1—200项。");
   for(int index=0;index<needs.Count;index++){
    NeedRow row=needs[index];
    if(row.Empty)continue;
@@ -446,7 +446,7 @@ var owned=cursors.Where(x=>x.Session==session).ToArray();int rows=loaded.Count(x
  /// </summary>
  async Task Search(bool following){
   if(busy||importing||closing)return;
-  if(sessions.Any(x=>!x.VersionAllowed)){sources.Text=status.Text="版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查";return;}
+  if(sessions.Any(x=>!x.VersionAllowed)){sources.Text=status.Text=AppVersionGate.BlockedMessage;return;}
   List<ProcurementNeed>requested=null;SearchSession[]selected=null;List<StockSearchCursor>planned=null;List<ItemProgressView>plannedSkips=new List<ItemProgressView>();
   // All reading and planning happens before any state changes, so a failure here keeps the
   // previous results and cursors. Nothing is sent when zero cursors are planned.
@@ -506,7 +506,7 @@ var owned=cursors.Where(x=>x.Session==session).ToArray();int rows=loaded.Count(x
   // The read runs off the UI thread. The token is checked again after the await and before
   // replacing, because a cancel can land after the read returns. More than 200 items rejects the
   // whole batch. The user is only asked to confirm when some existing row has content.
-  List<ImportedSteelSpec>items=null;try{items=await Task.Run(()=>ReadImportFile(path,importRound.Token),importRound.Token);importRound.Token.ThrowIfCancellationRequested();if(closing||IsDisposed)return;if(items.Count==0){importHint.Text="未识别到明确规格；原输入及上次查询结果保留。";return;}if(items.Count>200)throw new InvalidOperationException("超过200条安全上限，整批未替换。");bool replace=!needs.Any(x=>!x.Empty)||(ConfirmImportReplacement!=null?ConfirmImportReplacement(items.Count):MessageBox.Show(this,"识别到 "+items.Count+" 条规格。替换当前全部输入？重复项保留，识别可能有误，请核对后手动查询。上次查询结果不变。","确认替换输入",MessageBoxButtons.OKCancel,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)==DialogResult.OK);if(!replace){importHint.Text="已取消替换，原输入及上次查询结果保留。";return;}importRound.Token.ThrowIfCancellationRequested();ReplaceImportedNeeds(items);importHint.Text="已导入 "+items.Count+" 条（保留重复）· 请逐项校对品名、规格和原文，再手动查询；上次结果未改。";}
+  List<ImportedSteelSpec>items=null;try{items=await Task.Run(()=>ReadImportFile(path,importRound.Token),importRound.Token);importRound.Token.ThrowIfCancellationRequested();if(closing||IsDisposed)return;if(items.Count==0){importHint.Text="未识别到明确规格；原输入及上次查询结果保留。";return;}if(items.Count>SteelSpecImporter.MaxRows)throw new InvalidOperationException("超过200条安全上限，整批未替换。");bool replace=!needs.Any(x=>!x.Empty)||(ConfirmImportReplacement!=null?ConfirmImportReplacement(items.Count):MessageBox.Show(this,"识别到 "+items.Count+" 条规格。替换当前全部输入？重复项保留，识别可能有误，请核对后手动查询。上次查询结果不变。","确认替换输入",MessageBoxButtons.OKCancel,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)==DialogResult.OK);if(!replace){importHint.Text="已取消替换，原输入及上次查询结果保留。";return;}importRound.Token.ThrowIfCancellationRequested();ReplaceImportedNeeds(items);importHint.Text="已导入 "+items.Count+" 条（保留重复）· 请逐项校对品名、规格和原文，再手动查询；上次结果未改。";}
   catch(OperationCanceledException){if(!closing&&!IsDisposed)importHint.Text="已取消导入，原输入及上次查询结果保留。";}catch(Exception ex){if(!closing&&!IsDisposed)importHint.Text="导入失败，原输入保留："+(ex is InvalidOperationException||ex is TimeoutException?ex.Message:"文件损坏、编码或结构不受支持，请另存UTF-8文本后重试。");}
   finally{importing=false;importRound.Dispose();importRound=null;if(!closing&&!IsDisposed){cancelImport.Enabled=false;cancelImport.Visible=false;UpdateButtons();}}
  }
@@ -626,7 +626,7 @@ var owned=cursors.Where(x=>x.Session==session).ToArray();int rows=loaded.Count(x
  void AddStockToPlan(StockRow stock){if(stock==null)return;if(inquiryPlan==null){status.Text="本机对比结果未加载，不能添加。";return;}
   // At 50 items the store is shown to have dropped the oldest one. An existing identical item is
   // located, not duplicated.
-  try{int before=inquiryPlan.List().Count;bool existing;InquiryPlanItem item=inquiryPlan.Add(targetBatch,stock,out existing);targetBatch=item.BatchId;expandedBatches.Add(item.BatchId);BindPlan(item.Id);status.Text=existing?"该批次已有相同货源，已定位原记录；未移除货源，快照、时间、状态和备注不变。":before==50?"已保存新货源，并自动移除添加时间最早的1条旧货源（同时间按原保存顺序）；共50条。":"已将点击的具体货源加入目标批次并保存。";}catch(Exception ex){status.Text="添加失败，原计划未更改："+ex.Message;}
+  try{int before=inquiryPlan.List().Count;bool existing;InquiryPlanItem item=inquiryPlan.Add(targetBatch,stock,out existing);targetBatch=item.BatchId;expandedBatches.Add(item.BatchId);BindPlan(item.Id);status.Text=existing?"该批次已有相同货源，已定位原记录；未移除货源，快照、时间、状态和备注不变。":before==InquiryPlanStore.Limit?"已保存新货源，并自动移除添加时间最早的1条旧货源（同时间按原保存顺序）；共50条。":"已将点击的具体货源加入目标批次并保存。";}catch(Exception ex){status.Text="添加失败，原计划未更改："+ex.Message;}
  }
  internal void PrepareAllStockPreview(){if(!SteelTheme.OfflinePreview)throw new InvalidOperationException("仅离线预览。");StockRow second=InquiryPlanStore.CopyStock(loaded[0]);second.来源="另一演示站（合成数据）";second.电话="另一合成联系人";second.仓库="演示库乙";loaded.Add(second);RebuildResults(true);results.SelectedIndex=2;}
  /// <summary>
