@@ -54,7 +54,7 @@ internal sealed class AppUpdateService : IDisposable
         fetch = fetcher; clock = now; opener = open; current = version;
         Gate = new AppVersionGate(clock);
         Gate.Expired += LeaseExpired;
-        Status = "尚未检查版本。" + AppVersionGate.BlockedMessage;
+        Status = "尚未检查版本。版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查";
     }
     /// <summary>
     /// Raised by the gate; the Expired state is published only if the gate still refuses, so a
@@ -64,7 +64,7 @@ internal sealed class AppUpdateService : IDisposable
     {
         if (!Gate.Allowed)
             Publish(AppUpdateState.Expired,
-                "版本验证已过期，请重新检查。" + AppVersionGate.BlockedMessage, null);
+                "版本验证已过期，请重新检查。版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查", null);
     }
     internal void OpenDownload()
     {
@@ -94,7 +94,7 @@ internal sealed class AppUpdateService : IDisposable
             // verification keeps access meanwhile.
             bool wasAllowed = Gate.Allowed;
             Publish(AppUpdateState.Checking,
-                wasAllowed ? "正在重新检查版本；现有验证仍在有效期内，可继续使用。" : "正在检查版本，请稍候。" + AppVersionGate.BlockedMessage,
+                wasAllowed ? "正在重新检查版本；现有验证仍在有效期内，可继续使用。" : "正在检查版本，请稍候。版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查",
                 Manifest);
             using (var request = CancellationTokenSource.CreateLinkedTokenSource(
                 token, lifetime.Token)) {
@@ -124,8 +124,8 @@ internal sealed class AppUpdateService : IDisposable
                     var manifest = AppUpdateManifest.Parse(raw, clock());
                     // Only falling below Minimum blocks use; being older than Latest is an
                     // optional update, and being newer than Latest is still accepted.
-                    var required = current < manifest.Minimum;
-                    var message = required ? "必须更新后使用。"
+                    var minimum = current < manifest.Minimum;
+                    var ok = minimum ? "必须更新后使用。"
                         : current < manifest.Latest ? "有新版本，当前版本仍受支持。"
                         : current > manifest.Latest ? "当前版本高于服务器版本，仍受支持；未降级。"
                         : "版本验证通过，当前与服务器版本相同。";
@@ -133,22 +133,22 @@ internal sealed class AppUpdateService : IDisposable
                     // already disposed it.
                     lock (sync)
                         if (closed) return;
-                    Gate.Set(!required);
-                    Publish(required ? AppUpdateState.RequiredUpdate
+                    Gate.Set(!minimum);
+                    Publish(minimum ? AppUpdateState.RequiredUpdate
                         : current < manifest.Latest ? AppUpdateState.OptionalUpdate
                         : AppUpdateState.Current,
-                        message + (required ? AppVersionGate.BlockedMessage : ""), manifest);
+                        ok + (minimum ? "版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查" : ""), manifest);
                 }
             }
         } catch (OperationCanceledException) {
             // Any failure or timeout closes the gate, even if an earlier check had opened it.
             Gate.Set(false);
             Publish(AppUpdateState.Failed,
-                "无法检查版本：检查已取消或超时。" + AppVersionGate.BlockedMessage, null);
+                "无法检查版本：检查已取消或超时。版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查", null);
         } catch {
             Gate.Set(false);
             Publish(AppUpdateState.Failed,
-                "无法检查版本：网络不可用或更新清单无效。" + AppVersionGate.BlockedMessage, null);
+                "无法检查版本：网络不可用或更新清单无效。版本未通过验证，暂不能登录现货网或查询货源；请更新后重新检查", null);
         } finally {
             // Cleared before the task completes so a caller reacting to completion can start a
             // fresh check.
@@ -216,7 +216,7 @@ internal sealed class AppUpdateHttp : IDisposable
                 // Anything but 200, or an announced body over 64 KiB, counts as an invalid
                 // manifest.
                 if (response.StatusCode != System.Net.HttpStatusCode.OK ||
-                    response.Content.Headers.ContentLength > AppUpdateManifest.MaxBytes)
+                    response.Content.Headers.ContentLength > 65536)
                     throw new System.IO.InvalidDataException();
                 using (var stream = await response.Content.ReadAsStreamAsync()
                     .ConfigureAwait(false))
@@ -229,7 +229,7 @@ internal sealed class AppUpdateHttp : IDisposable
                     {
                         // The limit is enforced again while reading, because Content-Length may be
                         // missing or understated.
-                        if (output.Length + count > AppUpdateManifest.MaxBytes)
+                        if (output.Length + count > 65536)
                             throw new System.IO.InvalidDataException();
                         output.Write(buffer, 0, count);
                     }

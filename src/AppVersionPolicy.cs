@@ -156,7 +156,7 @@ internal sealed class AppUpdateManifest {
         Expect(text, ref pos, '}'); Skip(text, ref pos); if (pos != text.Length || values.Count != 6) throw new FormatException();
         object schema; if (!values.TryGetValue("schemaVersion", out schema) || !(schema is int) || (int)schema != 1) throw new FormatException();
         AppUpdateManifest result = new AppUpdateManifest { Latest = ParseVersion(Text(values, "latestVersion", 23)), Minimum = ParseVersion(Text(values, "minSupportedVersion", 23)), Notes = Text(values, "releaseNotes", 4000) };
-        if (result.Minimum > result.Latest || Text(values, "downloadUrl", 100) != AppUpdateService.DownloadUrl) throw new FormatException();
+        if (result.Minimum > result.Latest || Text(values, "downloadUrl", 100) != "https://download.updates.example/latest") throw new FormatException();
         string publishedAt = Text(values, "publishedAt", 20);
         // Only whole-second UTC with a literal Z is accepted. A timestamp up to one day ahead of
         // now is tolerated, and one later than that is rejected.
